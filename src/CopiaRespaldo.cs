@@ -1,0 +1,4 @@
+namespace ZalraFen;
+
+/// <summary>Una copia de respaldo guardada.</summary>
+record CopiaRespaldo(string Nombre, string Ruta, DateTime Fecha, long Tamano, (int Productos, int Ventas)? Resumen);
