@@ -5,9 +5,11 @@ namespace ZalraFen;
 static class Escala
 {
     private static Icon? _icono;
+    // Resolución de la pantalla, leída una vez (Mono no tiene Control.DeviceDpi).
+    private static readonly float Ppp = Graphics.FromHwnd(IntPtr.Zero).DpiX;
 
     /// Convierte una medida "de 96 ppi" a la resolución real de la pantalla.
-    public static int E(this Control c, double medida) => (int)Math.Round(medida * c.DeviceDpi / 96d);
+    public static int E(this Control c, double medida) => (int)Math.Round(medida * Ppp / 96d);
 
     public static Font Letra(float puntos, FontStyle estilo = FontStyle.Regular, string familia = "Segoe UI") => new(familia, puntos, estilo, GraphicsUnit.Point);
 
@@ -395,7 +397,7 @@ class DialogoBase : Form
         return null;
     }
 
-    public void MostrarSobre(IWin32Window padre, bool arribaDelPadre = false)
+    public void MostrarSobre(IWin32Window? padre = null, bool arribaDelPadre = false)
     {
         // If no primary screen is reported, a 1024x768 area at the origin is assumed.
         Rectangle pantalla = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1024, 768);

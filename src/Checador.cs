@@ -84,7 +84,7 @@ internal static class Checador
 
         // --- Campo de escaneo ---
         CampoTexto entrada = new(Escala.Letra(13, FontStyle.Regular, "Consolas"), panelColor, Colores.GrisBorde, radio: 8,
-                                 paddingTexto: 1)
+                                 borde: 1)
         {
             Size = new Size(anchoTarjeta, Escala.E(dlg, 52)),
             Anchor = AnchorStyles.Top

@@ -97,7 +97,7 @@ internal static class ImprimirTicket
             "¿Deseas elegir una impresora de la lista para tu próxima venta?\n\n" +
             "Si contestas No, ya no se te vuelve a preguntar.",
             "Impresora de tickets", false,
-            voluntario: false, labelNo: "No"))
+            centrarEnPadre: false, textoCancelar: "No"))
             ConfigImpresora.Mostrar(padre);
         else
             BaseDatos.GuardarConfiguracion(new Dictionary<string, string>

@@ -67,7 +67,7 @@ namespace ZalraFen
             var h = Hmac(SecretoClave, NombreApp + ":" + idEquipo);
             // The 32-byte HMAC read as an unsigned big-endian integer; each DivRem below takes the
             // next base-31 digit, least significant first.
-            var n = new System.Numerics.BigInteger(h, isUnsigned: true, isBigEndian: true);
+            var n = new System.Numerics.BigInteger(Enumerable.Reverse(h).Append((byte)0).ToArray());
             var sb = new StringBuilder();
             for (var i = 0; i < LargoClave - 1; i++)
             {

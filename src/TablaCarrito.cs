@@ -46,7 +46,7 @@ internal class TablaCarrito : TablaDiseno
             ScrollBars = ScrollBars.None;
             // The bar is placed over the right edge of the grid, so the last column is widened by
             // this same width to hold it.
-            _barra.Width = SystemInformation.GetVerticalScrollBarWidthForDpi(DeviceDpi);
+            _barra.Width = SystemInformation.VerticalScrollBarWidth;
             _barra.Scroll += (_, e) =>
             {
                 // Setting FirstDisplayedScrollingRowIndex with no rows throws, so an empty cart

@@ -70,7 +70,7 @@ internal class VentanaInventario : Form, IConLetrero
             Sombra = 6,
             Margin = Padding.Empty
         };
-        _contenido.Interior();
+        _contenido.Interior(10);
 
         Panel buscador = new() { Dock = DockStyle.Top, Height = Escala.E(this, 70), BackColor = Color.White };
         _buscar = new CampoBusqueda("Código o nombre del producto");
@@ -402,7 +402,7 @@ internal class VentanaInventario : Form, IConLetrero
         // The ticket uses its own sorted copy, so the order of _datos and of the table stays as it
         // is.
         List<Producto> laLista = _datos.OrderBy(p => BaseDatos.ClaveOrdenAlfabetico(p.Nombre), StringComparer.Ordinal).ToList();
-        if (!Confirmacion.Mostrar(this, "PRODUCTOS A IMPRIMIR", laLista.Count.ToString(CultureInfo.InvariantCulture), "Se va a imprimir la lista completa del inventario.", textoBoton: "Sí, imprimir", titulo: "Imprimir Inventario"))
+        if (!Confirmacion.Mostrar(this, "PRODUCTOS A IMPRIMIR", laLista.Count.ToString(CultureInfo.InvariantCulture), "Se va a imprimir la lista completa del inventario.", textoAceptar: "Sí, imprimir", titulo: "Imprimir Inventario"))
             return;
 
         Dictionary<string, string> ajustes = BaseDatos.CargarConfiguracion();
