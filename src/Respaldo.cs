@@ -677,6 +677,50 @@ internal static class Respaldo
     }
 
     /// <summary>
+    /// Pone en lugar de la base actual la copia elegida: primero revisa que sea una base sana de
+    /// este programa, guarda aparte la base en uso y después trae también las imágenes guardadas
+    /// junto a la copia. Devuelve si se pudo y, si no, el motivo; si sí, dónde quedó la base
+    /// anterior (vacío si no había).
+    /// </summary>
+    public static (bool exito, string respaldoPrevio) RestaurarRespaldo(string ruta)
+    {
+        var (ok, mensaje) = VerificarBase(ruta);
+        if (!ok)
+        {
+            return (false, mensaje);
+        }
+        try
+        {
+            var previo = "";
+            if (File.Exists(BaseDatos.ArchivoBase))
+            {
+                previo = Path.Combine(BaseDatos.DirectorioApp,
+                    "Datos_antes_de_restaurar_" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss", Inv) + ".db");
+                using var actual = Conexion(BaseDatos.ArchivoBase);
+                using var aparte = Conexion(previo);
+                actual.Open();
+                aparte.Open();
+                actual.BackupDatabase(aparte);
+            }
+            // Con la API de respaldo de SQLite la copia reemplaza el contenido de Datos.db aunque
+            // el programa tenga conexiones abiertas.
+            using (var copia = Conexion(ruta))
+            using (var destino = Conexion(BaseDatos.ArchivoBase))
+            {
+                copia.Open();
+                destino.Open();
+                copia.BackupDatabase(destino);
+            }
+            RestaurarImagenes(Path.GetDirectoryName(Path.GetFullPath(ruta)) ?? "");
+            return (true, previo);
+        }
+        catch (Exception ex) when (ex is SqliteException or IOException or UnauthorizedAccessException)
+        {
+            return (false, ex.Message);
+        }
+    }
+
+    /// <summary>
     /// Al arrancar: si la base local no tiene productos y un pendrive tiene un
     /// respaldo con productos, ofrece recuperarlo. Si no, con el respaldo activo
     /// lo hace en el pendrive o avisa que el pendrive no está conectado.
