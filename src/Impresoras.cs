@@ -113,21 +113,21 @@ internal static class Impresoras
         if (impresora == SinImpresora) return (true, "");
 
         string Falla(string paso) =>
-            $"{paso} en la impresora «{impresora}»: {new Win32Exception(Marshal.GetLastWin32Error()).Message}";
+            $"{paso} «{impresora}»: {new Win32Exception(Marshal.GetLastWin32Error()).Message}";
         try
         {
             if (!OpenPrinter(impresora!, out var h, 0)) return (false, Falla("No se pudo abrir la impresora"));
             try
             {
                 if (StartDocPrinter(h, 1, new InfoDocumento1 { Nombre = titulo }) == 0)
-                    return (false, Falla("No se pudo empezar el documento"));
+                    return (false, Falla("No se pudo empezar el documento en la impresora"));
                 try
                 {
-                    if (!StartPagePrinter(h)) return (false, Falla("No se pudo empezar la página"));
+                    if (!StartPagePrinter(h)) return (false, Falla("No se pudo empezar la página en la impresora"));
                     var escrito = WritePrinter(h, datos, datos.Length, out var escritos);
                     var cerrada = EndPagePrinter(h);
-                    if (!escrito || escritos != datos.Length) return (false, Falla("No se pudo enviar el ticket completo"));
-                    if (!cerrada) return (false, Falla("No se pudo terminar la página"));
+                    if (!escrito || escritos != datos.Length) return (false, Falla("No se pudo enviar el ticket completo a la impresora"));
+                    if (!cerrada) return (false, Falla("No se pudo terminar la página en la impresora"));
                 }
                 finally
                 {
