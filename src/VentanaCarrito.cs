@@ -19,6 +19,8 @@ internal class VentanaCarrito : Form, IConLetrero
     private readonly VisorFotos _visor;
     private readonly Label _estadoRespaldo;
     private readonly System.Windows.Forms.Timer _rotarFotos = new() { Interval = 6000 };
+    /// <summary>Las teclas de las tarjetas y F6.</summary>
+    private readonly Dictionary<Keys, Action> _atajos = new();
 
     private Dictionary<string, ProductoVenta> _productos = new();
     /// <summary>Los renglones de la venta, por código, en el orden en que se agregaron.</summary>
@@ -115,14 +117,14 @@ internal class VentanaCarrito : Form, IConLetrero
         _contenido.Controls.Add(buscador);
 
         // ---- Columna lateral: las fotos de publicidad y las tarjetas de las demás pantallas.
-        (string, string, Action<Graphics, RectangleF, Color>, string, string, Action)[] botones =
+        (string, Keys, Action<Graphics, RectangleF, Color>, string, string, Action)[] botones =
         {
-            ("Cobrar", "F1", Iconos.Bolsa, "#07704F", "#EAFBF3", Cobrar),
-            ("Historial de\nVentas", "F2", Iconos.Recibo, "#0A5ABC", "#DCEDFE", AbrirHistorial),
-            ("Corte de\nCaja", "F3", Iconos.Documento, "#F2962C", "#FFF1DE", () => VentanaCorte.Mostrar(this)),
-            ("Checador de\nPrecios", "F4", Iconos.ChecadorPrecios, "#7124A2", "#EEE3FD", () => Checador.Mostrar(this)),
-            ("Inventario", "F5", Iconos.Inventario, "#22A0DE", "#DEEEFD", AbrirInventario),
-            ("Configuración", "F12", (g, r, c) => Iconos.Engrane(g, r, c, false), "#45597E", "#E8EEF5",
+            ("Cobrar", Keys.F1, Iconos.Bolsa, "#07704F", "#EAFBF3", Cobrar),
+            ("Historial de\nVentas", Keys.F2, Iconos.Recibo, "#0A5ABC", "#DCEDFE", AbrirHistorial),
+            ("Corte de\nCaja", Keys.F3, Iconos.Documento, "#F2962C", "#FFF1DE", () => VentanaCorte.Mostrar(this)),
+            ("Checador de\nPrecios", Keys.F4, Iconos.ChecadorPrecios, "#7124A2", "#EEE3FD", () => Checador.Mostrar(this)),
+            ("Inventario", Keys.F5, Iconos.Inventario, "#22A0DE", "#DEEEFD", AbrirInventario),
+            ("Configuración", Keys.F12, (g, r, c) => Iconos.Engrane(g, r, c, false), "#45597E", "#E8EEF5",
                 () => AbrirConfiguracion("punto")),
         };
         TableLayoutPanel acciones = new()
@@ -136,11 +138,13 @@ internal class VentanaCarrito : Form, IConLetrero
         acciones.Controls.Add(_visor, 0, 0);
         for (int i = 0; i < botones.Length; i++)
         {
-            var (titulo, atajo, icono, colorIcono, colorFondo, accion) = botones[i];
+            var (titulo, tecla, icono, colorIcono, colorFondo, accion) = botones[i];
+            _atajos[tecla] = accion;
             acciones.RowStyles.Add(new RowStyle(SizeType.Percent, 72f / botones.Length));
-            acciones.Controls.Add(new TarjetaAccion(titulo, atajo, icono, ColorTranslator.FromHtml(colorIcono),
-                ColorTranslator.FromHtml(colorFondo), accion) { Dock = DockStyle.Fill }, 0, i + 1);
+            acciones.Controls.Add(new TarjetaAccion(titulo, tecla.ToString(), icono, ColorTranslator.FromHtml(colorIcono),
+                ColorTranslator.FromHtml(colorFondo), () => Atajo(tecla)) { Dock = DockStyle.Fill }, 0, i + 1);
         }
+        _atajos[Keys.F6] = () => Inventario?.ImprimirInventarioCompleto();
 
         principal.Controls.Add(_contenido, 0, 0);
         principal.Controls.Add(acciones, 1, 0);
@@ -186,21 +190,15 @@ internal class VentanaCarrito : Form, IConLetrero
         };
     }
 
-    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData) =>
+        Atajo(keyData) || base.ProcessCmdKey(ref msg, keyData);
+
+    private bool Atajo(Keys tecla)
     {
-        Action? accion = keyData switch
-        {
-            Keys.F1 => Cobrar,
-            Keys.F2 => AbrirHistorial,
-            Keys.F3 => () => VentanaCorte.Mostrar(this),
-            Keys.F4 => () => Checador.Mostrar(this),
-            Keys.F5 => AbrirInventario,
-            Keys.F6 => () => Inventario?.ImprimirInventarioCompleto(),
-            Keys.F12 => () => AbrirConfiguracion("punto"),
-            _ => null,
-        };
-        if (accion == null) return base.ProcessCmdKey(ref msg, keyData);
+        if (!_atajos.TryGetValue(tecla, out var accion)) return false;
         accion();
+        // Al volver de una pantalla el foco regresa al código, salvo que se haya ido al inventario.
+        if (ActiveForm != Inventario) EnfocarSku();
         return true;
     }
 
@@ -218,7 +216,6 @@ internal class VentanaCarrito : Form, IConLetrero
     {
         using var historial = new VentanaHistorial(this);
         historial.ShowDialog(this);
-        EnfocarSku();
     }
 
     private void AbrirInventario()
@@ -380,7 +377,6 @@ internal class VentanaCarrito : Form, IConLetrero
         }
         using var calculadora = new CalculadoraCambio(this);
         calculadora.MostrarSobreLetrero(LetreroEnPantalla());
-        EnfocarSku();
     }
 
     /// <summary>
