@@ -252,18 +252,19 @@ internal class VentanaCarrito : Form, IConLetrero
     {
         var texto = _sku.Caja.Text.Trim();
         if (texto.Length == 0) return;
-        // Un QR leído por error por el lector no es un código de producto.
-        if (Codigos.PareceQr(texto, permitirEspacios: true))
-        {
-            Sonidos.Error();
-            Aviso.Advertencia(this, "El código escaneado parece ser un código QR, no un código de barras de producto (puede que el lector haya leído por error un QR cercano). Vuelve a escanear el código de barras.", "Código no reconocido");
-            EnfocarSkuVacio();
-            return;
-        }
         var (cantidad, codigo, emparejado) = Codigos.LeerCantidadYCodigo(texto, _productos);
         var clave = codigo.ToUpper();
         if (!_productos.ContainsKey(clave))
         {
+            // Un QR leído por error por el lector no es un código de producto (lo que sí se leyó
+            // como «cantidad x código» no se toma por QR).
+            if (!emparejado && Codigos.PareceQr(texto, permitirEspacios: true))
+            {
+                Sonidos.Error();
+                Aviso.Advertencia(this, "El código escaneado parece ser un código QR, no un código de barras de producto (puede que el lector haya leído por error un QR cercano). Vuelve a escanear el código de barras.", "Código no reconocido");
+                EnfocarSkuVacio();
+                return;
+            }
             // Si no es un código, se busca por nombre: uno solo que lo contenga es ese.
             var parecidos = _productos.Where(p => p.Value.Nombre.ToLowerInvariant().Contains(codigo.ToLowerInvariant()))
                 .Select(p => p.Key).ToList();
