@@ -144,7 +144,12 @@ internal class VentanaCarrito : Form, IConLetrero
             acciones.Controls.Add(new TarjetaAccion(titulo, tecla.ToString(), icono, ColorTranslator.FromHtml(colorIcono),
                 ColorTranslator.FromHtml(colorFondo), () => Atajo(tecla)) { Dock = DockStyle.Fill }, 0, i + 1);
         }
-        _atajos[Keys.F6] = () => Inventario?.ImprimirInventarioCompleto();
+        _atajos[Keys.F6] = () =>
+        {
+            // El inventario carga su lista al mostrarse: se lee antes por si nunca se abrió.
+            Inventario?.RecargarDatos();
+            Inventario?.ImprimirInventarioCompleto();
+        };
 
         principal.Controls.Add(_contenido, 0, 0);
         principal.Controls.Add(acciones, 1, 0);
