@@ -150,17 +150,13 @@ internal static class HistorialBD
         if (PyMath.Round(nuevo, 3) < 0)
             throw new InvalidOperationException($"Stock insuficiente para '{sku}'. Disponible: {Unidades.FormatearCantidad(stock, unidad)}");
         using (var cmd = Comando(con, "UPDATE inventory SET existencia = $e WHERE UPPER(id) = UPPER($s)",
-                   ("$e", ValorCantidad(nuevo, unidad)), ("$s", sku)))
+                   ("$e", VentaBD.ValorCantidad(nuevo, unidad)), ("$s", sku)))
         {
             cmd.Transaction = tx;
             cmd.ExecuteNonQuery();
         }
         return true;
     }
-
-    /// Unidad pieza va entera; kg, fracción decimal.
-    private static object ValorCantidad(double cantidad, string unidad) =>
-        Unidades.SeVendePorPeso(unidad) ? cantidad : (long)cantidad;
 
     /// Las notas de devolución de la venta: folio, fecha, lo devuelto y lo que se llevó a cambio.
     public static List<(string Folio, string Fecha, double Devuelto, double Cambio)> DevolucionesDeVenta(long ventaId)

@@ -212,6 +212,6 @@ internal static class VentaBD
     }
 
     /// Unidad pieza va entera; kg o m, fracción decimal.
-    private static object ValorCantidad(double cantidad, string unidad) =>
+    internal static object ValorCantidad(double cantidad, string unidad) =>
         Unidades.SeVendePorPeso(unidad) ? cantidad : (long)cantidad;
 }
