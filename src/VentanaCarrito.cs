@@ -108,7 +108,9 @@ internal class VentanaCarrito : Form, IConLetrero
         tip.Controls.Add(consejo);
 
         _tabla = new TablaCarrito { Dock = DockStyle.Fill };
-        _tabla.Boton += CambiarRenglon;
+        // El cambio corre cuando la tabla terminó con el clic: rehacerla antes quita el renglón
+        // que la tabla todavía lee por su índice.
+        _tabla.Boton += (fila, parte) => BeginInvoke(() => CambiarRenglon(fila, parte));
 
         // Con Dock Top lo último que se agrega queda más arriba: buscador, consejo, aire y tabla.
         _contenido.Controls.Add(_tabla);

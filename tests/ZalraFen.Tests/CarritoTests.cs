@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace ZalraFen.Pruebas;
 
 /// El carrito tal como lo arma Program.Main: venta por código, cantidades, existencia y cobro.
@@ -18,8 +20,23 @@ public class CarritoTests
         Entorno.Tecla(caja.Caja, "OnKeyDown", Keys.Enter);
     });
 
-    private static void Boton(TablaCarrito tabla, int fila, string parte) =>
-        Entorno.Campo<Action<int, string>>(tabla, "Boton")(fila, parte);
+    /// Un clic en el "−", el "+" o el bote del renglón, como lo entrega el sistema a la tabla.
+    private static void Boton(TablaCarrito tabla, int fila, string parte)
+    {
+        int columna = parte == "quitar" ? tabla.ColumnCount - 1 : 2;
+        var celda = tabla.GetCellDisplayRectangle(columna, fila, false);
+        var boton = new Rectangle(celda.X, celda.Y, celda.Width - SystemInformation.VerticalScrollBarWidth, celda.Height);
+        if (columna == 2)
+        {
+            var (menos, _, mas) = ((Rectangle, Rectangle, Rectangle))typeof(TablaCarrito)
+                .GetMethod("Partes", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(tabla, [celda, tabla.Rows[fila].Cells[2].FormattedValue?.ToString() ?? ""])!;
+            boton = parte == "mas" ? mas : menos;
+        }
+        var clic = new MouseEventArgs(MouseButtons.Left, 1, boton.X + boton.Width / 2, boton.Y + boton.Height / 2, 0);
+        typeof(DataGridView).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tabla, [clic]);
+        Entorno.Esperar(50);
+    }
 
     [Fact]
     public void CodigoEnLaCajaLlenaElCarritoYSusBotonesLoCambian()
