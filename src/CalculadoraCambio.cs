@@ -372,10 +372,6 @@ internal class CalculadoraCambio : DialogoBase
             boton.Invalidate();
         }
 
-        // The dollar total is shown only while paying in USD. The exchange rate is read each time,
-        // so a changed setting shows up on the next refresh.
-        _totalUsd.Text = _moneda == "USD" ? TextoTotalUsd(_carrito.TotalVenta) : "";
-
         // For card payments the field is emptied and locked, and focus moves to Confirm so that
         // Enter finishes the sale.
         if (_moneda == "TARJETA")
@@ -470,6 +466,10 @@ internal class CalculadoraCambio : DialogoBase
     {
         var (final, descuento, descuentoValido) = TotalConDescuento();
         double bruto = PyMath.Round(_carrito.TotalVenta, 2);
+
+        // The dollar total is shown only while paying in USD, for what is due after the discount.
+        // The exchange rate is read each time, so a changed setting shows up on the next refresh.
+        _totalUsd.Text = _moneda == "USD" ? TextoTotalUsd(final) : "";
 
         // An invalid discount blocks the whole payment until it is fixed, so the cash and card
         // branches below never run with a bad total.

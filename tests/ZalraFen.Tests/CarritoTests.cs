@@ -119,4 +119,34 @@ public class CarritoTests
             carrito.Close();
         });
     }
+
+    [Fact]
+    public void TotalEnDolaresEsLoQueSePagaConElDescuento()
+    {
+        Entorno.Preparar();
+        Entorno.Producto("7501", "Despensa", 99, 4);
+        BaseDatos.GuardarConfiguracion(new() { ["tipo_cambio"] = "20.00" });
+        Entorno.EnVentanas(() =>
+        {
+            var (carrito, caja, _) = Abrir();
+            Escribir(caja, "7501");
+            using var calculadora = new CalculadoraCambio(carrito);
+            var totalUsd = Entorno.Campo<Label>(calculadora, "_totalUsd");
+            void Llamar(string metodo, params object[] argumentos) => typeof(CalculadoraCambio)
+                .GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(calculadora, argumentos);
+
+            Llamar("ElegirMoneda", "USD");
+            Assert.Equal("Total en USD ( 5 )", totalUsd.Text);
+            // $20 de descuento con dólares ya elegidos, como lo aplica su ventana: $79 son 4 dólares.
+            carrito.DescuentoEntrada = "20";
+            Llamar("Recalcular");
+            Assert.Equal("Total en USD ( 4 )", totalUsd.Text);
+            // Y con el descuento puesto antes de elegir dólares.
+            Llamar("ElegirMoneda", "MXN");
+            Assert.Equal("", totalUsd.Text);
+            Llamar("ElegirMoneda", "USD");
+            Assert.Equal("Total en USD ( 4 )", totalUsd.Text);
+            carrito.Close();
+        });
+    }
 }
