@@ -101,8 +101,8 @@ internal static class CorteBD
                 d.Articulos = n is double x && x == 0 ? "0" : TextoPython(n);
             }
 
-            // Lo devuelto y los cambios aprobados de hoy, separados por lo que cada uno hizo con la caja: una
-            // "CAMBIO" entrega efectivo igual que una devolución. Solo opera sobre la tabla devoluciones.
+            // Lo devuelto y los cambios aprobados de hoy, separados por lo que cada uno hizo con la caja: un
+            // "CAMBIO" es mercancía que el cliente se lleva a cuenta de lo devuelto. Solo opera sobre la tabla devoluciones.
             using (var cmd = con.CreateCommand())
             {
                 cmd.CommandText = @"SELECT tipo, COALESCE(SUM(importe), 0) FROM devoluciones
@@ -128,8 +128,8 @@ internal static class CorteBD
             error = "No se pudo cargar el corte: " + ex.Message;
         }
 
-        // Both kinds take cash out of the drawer, so this only comes out zero or negative when
-        // CAMBIO amounts are themselves zero or negative. Example: 30 - 120 = -90.00.
+        // The returned value leaves the drawer less what was taken in exchange, and the customer pays
+        // in any excess, as on the return note (Devolucion). Example: 30 - 120 = -90.00.
         d.NetoDevoluciones = PyMath.Round(d.CambioDevolucion - d.Devuelto, 2);
 
         d.NumVentas = ventas.Count;

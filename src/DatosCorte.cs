@@ -23,9 +23,9 @@ internal class DatosCorte
     public double Descuentos;
     /// <summary>Efectivo que se regresó al cliente en cancelaciones aprobadas (GO-803). Reduce lo esperado en caja.</summary>
     public double Devuelto;
-    /// <summary>Efectivo entregado al cliente en cambios de producto aprobados (tipo "CAMBIO"). Reduce la caja igual que una devolución.</summary>
+    /// <summary>Valor de lo que el cliente se llevó a cambio en devoluciones aprobadas (tipo "CAMBIO"). Se descuenta de lo devuelto.</summary>
     public double CambioDevolucion;
-    /// <summary>Efecto neto de las cancelaciones en el efectivo de caja. Siempre negativo o cero.</summary>
+    /// <summary>Efecto neto de las cancelaciones en el efectivo de caja: lo cambiado menos lo devuelto. Negativo si salió efectivo.</summary>
     public double NetoDevoluciones;
     public double EspMxn;
     public double EspUsd;
@@ -41,7 +41,7 @@ internal class DatosCorte
     {
         Fondo = fondo;
         // MXN expected cash: fund plus MXN received, minus change handed back, plus the refund net
-        // (zero or negative). Example: 500 + 1200 - 80 - 150 = 1470.
+        // (negative when cash went out). Example: 500 + 1200 - 80 - 150 = 1470.
         EspMxn = fondo + EfMxn - Cambio + NetoDevoluciones;
         // Change is always subtracted from MXN, so USD expected is just the dollars received.
         EspUsd = EfUsd;
