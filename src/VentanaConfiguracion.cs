@@ -168,10 +168,10 @@ internal class VentanaConfiguracion : DialogoBase
             encabezado.Controls.Add(filas[i]);
         }
         (_razon, _telefono, _direccion) = (campos[0], campos[1], campos[2]);
-        _razon.Caja.Text = valores.GetValueOrDefault("razon_social") ?? "";
         // The handler is attached before the text is loaded, so a stored lowercase name is shown
         // in uppercase.
         Mayusculas(_razon.Caja);
+        _razon.Caja.Text = valores.GetValueOrDefault("razon_social") ?? "";
         _telefono.Caja.Text = valores.GetValueOrDefault("telefono") ?? "";
         // Same here: hooking first capitalises the first letter of the stored address as it loads.
         // The phone number gets no transformation.
