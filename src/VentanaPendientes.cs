@@ -396,9 +396,9 @@ internal class VentanaPendientes : Form
         {
             var sku = (string)row.Tag;
             var cantidad = _cantidades.GetValueOrDefault(sku);
-            // A product sold by weight counts as one unit whatever its quantity. Piece quantities
-            // are truncated to whole units.
-            unidades += Unidades.SeVendePorPeso(UnidadDe(sku)) ? 1 : (long)cantidad;
+            // A product sold by weight counts as one unit whatever its quantity, and none when there
+            // is nothing to order, as on the printed list. Piece quantities are truncated to whole units.
+            unidades += Unidades.SeVendePorPeso(UnidadDe(sku)) && cantidad > 0 ? 1 : (long)cantidad;
             total += cantidad * _costos.GetValueOrDefault(sku);
         }
         var sinGuardar = _sinGuardar ? " •  cambios sin guardar" : "";
