@@ -53,14 +53,18 @@ internal static class Respaldo
     /// </summary>
     public static void RegistrarObservador(Control control, Action funcion)
     {
-        Observadores.Add((control, funcion));
+        lock (Observadores) Observadores.Add((control, funcion));
+        // Una ventana cerrada ya no recibe avisos: sale de la lista.
+        control.Disposed += (_, _) => { lock (Observadores) Observadores.RemoveAll(o => o.control == control); };
     }
 
     public static void AvisarObservadores()
     {
         // Iterates over a snapshot copy, so the list is not read directly while notifications are
-        // being queued.
-        foreach (var (control, funcion) in Observadores.ToList())
+        // being queued. The copy is taken under the lock, since windows register on the UI thread.
+        List<(Control control, Action funcion)> copia;
+        lock (Observadores) copia = Observadores.ToList();
+        foreach (var (control, funcion) in copia)
         {
             EnVentana(control, funcion);
         }
