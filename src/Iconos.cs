@@ -208,7 +208,7 @@ static class Iconos {
         // The current clip is saved so the lighter lid band can be limited to the rounded shape
         // and then restored; without the restore, later drawing on g would stay clipped to this
         // box.
-        var clip = g.Clip;
+        using var clip = g.Clip;
         g.SetClip(forma, CombineMode.Intersect);
         using (var clara = new SolidBrush(Mezclar(carton, Color.White, 0.3f))) g.FillRectangle(clara, b.X, b.Y, b.Width, b.Height * 0.24f);
         g.Clip = clip;

@@ -100,7 +100,7 @@ internal class TablaDiseno : DataGridView
         {
             using (var sobre = new SolidBrush(BackgroundColor))
                 g.FillRectangle(sobre, x, r.Top, radio, radio);
-            var clip = g.Clip;
+            using var clip = g.Clip;
             g.SetClip(new Rectangle(x, r.Top, radio, radio), CombineMode.Intersect);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.FillEllipse(fondo, xCirculo, r.Top, 2 * radio, 2 * radio);
