@@ -130,6 +130,8 @@ internal static class Diseno
             // The row is aligned to the right with a scaled 24 margin. On a narrow band x can go
             // negative and overlap the version text.
             var x = pie.Width - Escala.E(d, 24) - ancho;
+            // Without shortcuts there is no key to size, and nothing more to draw.
+            if (medidas.Length == 0) return;
             // La pastilla de cada tecla: un poco más alta que su texto y centrada en la banda.
             var altoTecla = medidas[0].k.Height + Escala.E(d, 8);
             var relleno2 = new SolidBrush(System.Drawing.ColorTranslator.FromHtml("#DEEEFF"));
