@@ -425,7 +425,7 @@ internal class CalculadoraCambio : DialogoBase
         // and the figures charged use the same base.
         double bruto = PyMath.Round(_carrito.TotalVenta, 2);
         double? descuento = Dinero.CalcularDescuento(_carrito.DescuentoEntrada, bruto);
-        // A null from CalculadoraCambio's discount calculation means the entry in the cart is not
+        // A null from Dinero.CalcularDescuento means the entry in the cart is not
         // valid. The result then keeps the gross total, a discount of 0 and Valido set to false.
         if (descuento is not { } d)
             return (bruto, 0, false);

@@ -21,7 +21,7 @@ internal class DatosCorte
     public double EfUsd;
     public double Cambio;
     public double Descuentos;
-    /// <summary>Efectivo que se regresó al cliente en cancelaciones aprobadas (GO-803). Reduce lo esperado en caja.</summary>
+    /// <summary>Efectivo que se regresó al cliente en cancelaciones aprobadas. Reduce lo esperado en caja.</summary>
     public double Devuelto;
     /// <summary>Valor de lo que el cliente se llevó a cambio en devoluciones aprobadas (tipo "CAMBIO"). Se descuenta de lo devuelto.</summary>
     public double CambioDevolucion;

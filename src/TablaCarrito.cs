@@ -7,7 +7,7 @@ namespace ZalraFen;
 internal class TablaCarrito : TablaDiseno
     {
         /// <summary>
-        /// The four colours are used only for the marked row and for the quantity control; the
+        /// The three colours are used only for the marked row and for the quantity control; the
         /// other colours come from Colores.
         /// </summary>
         private static readonly Color FondoMarcado = ColorTranslator.FromHtml("#EAF2FD");

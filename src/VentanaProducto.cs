@@ -55,7 +55,7 @@ internal static class VentanaProducto
             var cId = cajas[0].Caja; var cNombre = cajas[1].Caja; var cDescripcion = cajas[2].Caja; var cPrecio = cajas[3].Caja; var cExistencia = cajas[4].Caja;
             var lblPrecio = etiquetas[3]; var lblExistencia = etiquetas[4];
 
-            // Unidad de venta — sólo aparece cuando el modo pesado está activado (LOCAL-INVENTARIO-06). La etiqueta
+            // Unidad de venta — sólo aparece cuando el modo pesado está activado. La etiqueta
             // del precio cambia a "Precio x kilo:" y la de la existencia a "Existencia kg:" cuando se vende por peso.
             string unidadInicial = Unidades.Normalizar(producto?.Unidad);
             // The unit selector also shows when the shop has turned heavy products off but this
@@ -143,8 +143,8 @@ internal static class VentanaProducto
                 if (id.Length == 0 || nombre.Length == 0)
                 { Aviso.Error(dlg, "Los campos Sku y Nombre son obligatorios.", "Error"); return false; }
 
-                // Si el campo Sku trae un QR, no es un código de barras de producto: se avisa y se limpia el campo para reescanear
-                // (como en la pantalla de Compra — historial "Compra QR Unificado #3"). Sólo al agregar; al editar el Sku viene de BD.
+                // Si el campo Sku trae un QR, no es un código de barras de producto: se avisa y se limpia el campo para reescanear.
+                // Sólo al agregar; al editar el Sku viene de BD.
                 if (agregar && Codigos.PareceQr(id))
                 {
                     Sonidos.Error();
@@ -153,7 +153,7 @@ internal static class VentanaProducto
                     return false;
                 }
 
-                // Unidad de venta elegida (LOCAL-INVENTARIO-06). "PZA" por defecto; sólo se distingue cuando el selector está
+                // Unidad de venta elegida. "PZA" por defecto; sólo se distingue cuando el selector está
                 // activo y el operador eligió "Pesado (kilos)".
                 string unidad = rbPeso.Checked ? "KG" : "PZA";
 
@@ -223,7 +223,7 @@ internal static class VentanaProducto
                 // closes, so the new or edited row is already in inventario.Datos for the next
                 // duplicate check.
                 inventario.DespuesDeCambiar(null);
-                if (agregar)  // al guardar OK se limpian los campos para agregar otro producto — ventana_agregar_productos de cafeteria_pagina (LOCAL-INVENTARIO-02 §6)
+                if (agregar)  // al guardar OK se limpian los campos para agregar otro producto
                 {
                     // After a successful add, the dialog stays open for the next product. The unit
                     // radio buttons are not reset, so the next item keeps the last unit chosen.
