@@ -7,7 +7,6 @@ internal class CalculadoraCambio : DialogoBase
     private static readonly Color Bg          = Colores.Ventana;
     private static readonly Color BgTarjeta   = Colores.VentanaSuave;
     private static readonly Color BordeTarjeta = Colores.VentanaBorde;
-    private static readonly Color Teal        = Colores.VentanaAzul;
     private static readonly Color Verde       = Colores.VentanaVerde;
     private static readonly Color Rojo        = Colores.VentanaRojo;
     private static readonly Color Azul        = Colores.VentanaAzul;
@@ -109,7 +108,7 @@ internal class CalculadoraCambio : DialogoBase
         y = TituloCentrado(panelTipo, "CONVERSIÓN A PESOS", Escala.E(this, 12), anchoMitad);
 
         _formula = Centrada(panelTipo, "", Escala.Letra(10f), GrisTexto, ref y, anchoMitad);
-        _conversion = Centrada(panelTipo, "—", Escala.Letra(24, FontStyle.Bold), Teal, ref y, anchoMitad);
+        _conversion = Centrada(panelTipo, "—", Escala.Letra(24, FontStyle.Bold), Azul, ref y, anchoMitad);
 
         panelTipo.Height = y + Escala.E(this, 14);
 
@@ -136,7 +135,7 @@ internal class CalculadoraCambio : DialogoBase
         sub.Size = sub.PreferredSize;
         sub.Location = new Point(Escala.E(this, 14), titulo.Bottom + Escala.E(this, 2));
 
-        _efectivo = new CampoTexto(Escala.Letra(20, FontStyle.Bold), Color.White, Teal)
+        _efectivo = new CampoTexto(Escala.Letra(20, FontStyle.Bold), Color.White, Azul)
         {
             Size = new Size(Escala.E(this, 150), Escala.E(this, 52)),
             Location = new Point(Escala.E(this, 14), sub.Bottom + Escala.E(this, 8)),
@@ -389,7 +388,7 @@ internal class CalculadoraCambio : DialogoBase
             _efectivo.Caja.ReadOnly = false;
             _efectivo.Relleno = _efectivo.Caja.BackColor = Color.White;
             _efectivo.Caja.ForeColor = Verde;
-            _efectivo.ColorBorde = Teal;
+            _efectivo.ColorBorde = Azul;
         }
         _efectivo.Invalidate();
     }
@@ -685,7 +684,7 @@ internal class CalculadoraCambio : DialogoBase
             var fila = new Panel { BackColor = BgTarjeta, Anchor = AnchorStyles.Top };
             var cantidad = new Label { Text = "Cantidad:", Font = Escala.Letra(11f), ForeColor = GrisOscuro,
                 BackColor = BgTarjeta, AutoSize = true };
-            var valor = new CampoTexto(Escala.Letra(14, FontStyle.Bold), Color.White, Teal)
+            var valor = new CampoTexto(Escala.Letra(14, FontStyle.Bold), Color.White, Azul)
             {
                 Size = new Size(Escala.E(dlg, 120), Escala.E(dlg, 40)),
             };

@@ -38,17 +38,17 @@ class DetalleVenta : Form
                                AutoSize = true, BackColor = Bg };
         _exito = new MensajeParpadeante(Colores.VentanaVerde, Bg) { Font = Escala.Letra(12, FontStyle.Bold) };
 
-        var bDiv = new BotonPlano("Eliminar Venta", "rojo") { Size = new Size(Escala.E(this, 141), Escala.E(this, 40)), ConMarco = true };
+        var bEli = new BotonPlano("Eliminar Venta", "rojo") { Size = new Size(Escala.E(this, 141), Escala.E(this, 40)), ConMarco = true };
         var bDev = new BotonPlano("Devolver / Cambiar", "azul") { Size = new Size(Escala.E(this, 168), Escala.E(this, 40)), ConMarco = true };
         var bNota = new BotonPlano("Nota de Devolución", "azul") { Size = new Size(Escala.E(this, 177), Escala.E(this, 40)), ConMarco = true };
         var bRei = new BotonPlano("Reimprimir Ticket", "verde") { Size = new Size(Escala.E(this, 168), Escala.E(this, 40)), ConMarco = true };
         var bCer = new BotonPlano("Cerrar", "naranja") { Size = new Size(Escala.E(this, 132), Escala.E(this, 40)), ConMarco = true };
-        bDiv.Click += (_, _) => EliminarVenta();
+        bEli.Click += (_, _) => EliminarVenta();
         bDev.Click += (_, _) => AbrirDevolucion();
         bNota.Click += (_, _) => ReimprimirNota();
         bRei.Click += (_, _) => Reimprimir();
         bCer.Click += (_, _) => Close();
-        _botones = [bDiv, bDev, bNota, bRei, bCer];
+        _botones = [bEli, bDev, bNota, bRei, bCer];
 
         Controls.AddRange([_titulo, _tabla, _resumen, _exito]);
         Controls.AddRange(_botones);
@@ -63,25 +63,25 @@ class DetalleVenta : Form
 
     void Acomodar()
     {
-        int left = ClientSize.Width, margen = Escala.E(this, 15);
-        _titulo.Location = new Point((left - _titulo.Width) / 2, Escala.E(this, 15));
+        int ancho = ClientSize.Width, margen = Escala.E(this, 15);
+        _titulo.Location = new Point((ancho - _titulo.Width) / 2, Escala.E(this, 15));
         int abajo = ClientSize.Height - margen - _botones[0].Height;
         // The table's bottom edge is derived from the button strip upward: buttons, a 10-unit gap,
         // the summary label, then another 10-unit gap, so the grid absorbs whatever height
         // remains.
-        int tabajo = abajo - Escala.E(this, 10) - _resumen.PreferredHeight;   // empieza tras la franja y el resumen
-        _tabla.SetBounds(margen, _titulo.Bottom + Escala.E(this, 10), left - 2 * margen,
-                         tabajo - Escala.E(this, 10) - (_titulo.Bottom + Escala.E(this, 10)));
-        _resumen.Location = new Point(margen, tabajo);
+        int yResumen = abajo - Escala.E(this, 10) - _resumen.PreferredHeight;   // empieza tras la franja y el resumen
+        _tabla.SetBounds(margen, _titulo.Bottom + Escala.E(this, 10), ancho - 2 * margen,
+                         yResumen - Escala.E(this, 10) - (_titulo.Bottom + Escala.E(this, 10)));
+        _resumen.Location = new Point(margen, yResumen);
         // The flashing message sits after the summary, so its position depends on the summary's
         // current width; Acomodar is also hooked to the message's size change for this reason.
-        _exito.Location = new Point(_resumen.Right + Escala.E(this, 25), tabajo);
-        var (bDiv, bDev, bNota, bRei, bCer) = (_botones[0], _botones[1], _botones[2], _botones[3], _botones[4]);
-        bDiv.Location = new Point(margen, abajo);
-        bDev.Location = new Point(bDiv.Right + Escala.E(this, 6), abajo);
+        _exito.Location = new Point(_resumen.Right + Escala.E(this, 25), yResumen);
+        var (bEli, bDev, bNota, bRei, bCer) = (_botones[0], _botones[1], _botones[2], _botones[3], _botones[4]);
+        bEli.Location = new Point(margen, abajo);
+        bDev.Location = new Point(bEli.Right + Escala.E(this, 6), abajo);
         // Cerrar is anchored to the right edge first because Reimprimir and Nota are placed
         // leftward from it; reordering these three lines would place them from stale positions.
-        bCer.Location = new Point(left - margen - bCer.Width, abajo);
+        bCer.Location = new Point(ancho - margen - bCer.Width, abajo);
         bRei.Location = new Point(bCer.Left - Escala.E(this, 14) - bRei.Width, abajo);
         bNota.Location = new Point(bRei.Left - Escala.E(this, 14) - bNota.Width, abajo);
     }
@@ -281,10 +281,10 @@ class DetalleVenta : Form
             // Pending quantity is sold minus already returned, rounded to three decimals so
             // leftovers such as 0.0000001 from fractional units do not count; e.g. 2.5 sold and
             // 2.5 returned gives 0 and the line is dropped.
-            double pendiente2 = PyMath.Round(Unidades.CantidadANumero(r.Cantidad, r.Unidad) - devueltas.GetValueOrDefault(InventarioBD.ClaveSku(clave)), 3);
+            double restante = PyMath.Round(Unidades.CantidadANumero(r.Cantidad, r.Unidad) - devueltas.GetValueOrDefault(InventarioBD.ClaveSku(clave)), 3);
             // Only lines with something left to return are passed on, keeping the sale's item
             // order.
-            if (pendiente2 > 0) pendiente[clave] = r;
+            if (restante > 0) pendiente[clave] = r;
         }
         if (pendiente.Count == 0)
         {

@@ -200,10 +200,10 @@ internal static class HistorialBD
     }
 
     /// <summary>
-    /// Lo devuelto (vendido) y lo entregado a cambio (hoyDev) en esas ventas: la diferencia es lo
+    /// Lo devuelto y lo entregado a cambio en esas ventas: la diferencia es lo
     /// que las devoluciones le quitan a lo vendido.
     /// </summary>
-    public static (double Vendido, double HoyDev) NetoDevueltoDeVentas(IEnumerable<long> ids)
+    public static (double Devuelto, double Cambio) NetoDevueltoDeVentas(IEnumerable<long> ids)
     {
         using var con = BaseDatos.Abrir();
         using var cmd = Comando(con, """

@@ -741,12 +741,12 @@ internal static class Respaldo
             foreach (var carpeta in BuscarRespaldosEnUnidades())
             {
                 // Only copies with at least one product count. Element 0 is the newest of those.
-                var repartimiento = ListarRespaldos(carpeta).Where(c => c.Resumen is { productos: > 0 }).ToList();
-                if (repartimiento.Count == 0)
+                var copias = ListarRespaldos(carpeta).Where(c => c.Resumen is { productos: > 0 }).ToList();
+                if (copias.Count == 0)
                 {
                     continue;
                 }
-                var copia = repartimiento[0];
+                var copia = copias[0];
                 var lugar = padre;
                 if (Confirmacion.Pregunta(lugar,
                     "Este equipo no tiene información cargada.\n\n" +

@@ -146,18 +146,18 @@ internal class TablaDiseno : DataGridView
         var cabecera = ColumnHeadersHeight;
         // The bottom corners use the same radius as the header corners: a diameter of 2 × the
         // scaled 9.
-        var tarjeta = 2 * Escala.E(this, 9);
+        var diametro = 2 * Escala.E(this, 9);
         float izq = 0;
         float der = Width - 1;
         float aba = Height - 1;
         using var camino = new GraphicsPath();
         // The outline starts below the header on purpose. The header already has its own rounded
         // top, so the path draws only the sides and the rounded bottom.
-        camino.AddLine(izq, cabecera, izq, aba - tarjeta / 2f);
-        camino.AddArc(izq, aba - tarjeta, tarjeta, tarjeta, 180, -90);
-        camino.AddLine(izq + tarjeta / 2f, aba, der - tarjeta / 2f, aba);
-        camino.AddArc(der - tarjeta, aba - tarjeta, tarjeta, tarjeta, 90, -90);
-        camino.AddLine(der, aba - tarjeta / 2f, der, cabecera);
+        camino.AddLine(izq, cabecera, izq, aba - diametro / 2f);
+        camino.AddArc(izq, aba - diametro, diametro, diametro, 180, -90);
+        camino.AddLine(izq + diametro / 2f, aba, der - diametro / 2f, aba);
+        camino.AddArc(der - diametro, aba - diametro, diametro, diametro, 90, -90);
+        camino.AddLine(der, aba - diametro / 2f, der, cabecera);
         using var lapiz = new Pen(Colores.BordeTarjeta);
         g.DrawPath(lapiz, camino);
     }

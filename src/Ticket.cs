@@ -215,9 +215,9 @@ internal static class Ticket
         // cuenta una pieza por renglon.
         var piezas = 0.0;
         var unaLinea = ancho >= 48;
-        foreach (var (nombre, renglon) in carrito)
+        foreach (var (_, renglon) in carrito)
         {
-            var nombre2 = renglon.Nombre;
+            var nombre = renglon.Nombre;
             var unidad = Unidades.Normalizar(renglon.Unidad);
             var cantidad = Unidades.CantidadANumero(renglon.Cantidad, unidad);
             var importe = Dinero.RedondearImporte(renglon.Precio * cantidad);
@@ -227,11 +227,11 @@ internal static class Ticket
             var cantidadTxt = Unidades.FormatearCantidad(cantidad, unidad);
             if (unaLinea)
             {
-                TxtIzq(LineaItem4Col(cantidadTxt, nombre2, Pesos(renglon.Precio), Pesos(importe), anchoC));
+                TxtIzq(LineaItem4Col(cantidadTxt, nombre, Pesos(renglon.Precio), Pesos(importe), anchoC));
             }
             else
             {
-                TxtIzq(LineaItem(nombre2, "", Pesos(importe), anchoC));
+                TxtIzq(LineaItem(nombre, "", Pesos(importe), anchoC));
                 TxtIzq("     " + cantidadTxt + " x " + Pesos(renglon.Precio));
             }
         }
@@ -296,8 +296,8 @@ internal static class Ticket
         var t = new List<byte>();
         var padGigante = new string(' ', 1);
         var sep = pad + new string('-', anchoC);
-        var ventaPad = anchoC <= 32 ? 12 : 20;
-        var ventaAncho = anchoC - ventaPad;
+        var colIzq = anchoC <= 32 ? 12 : 20;
+        var colDer = anchoC - colIzq;
         var anchoGigante = anchoC / 2;
 
         var unaLinea = ancho >= 48;
@@ -309,7 +309,7 @@ internal static class Ticket
 
         B(Izquierda);
         var razon = RazonSocial(config);
-        var razonDir = config.GetValueOrDefault("direccion")?.Trim() ?? "";
+        var direccion = config.GetValueOrDefault("direccion")?.Trim() ?? "";
         var telefono = config.GetValueOrDefault("telefono")?.Trim() ?? "";
         if (razon.Length > 0)
         {
@@ -320,8 +320,8 @@ internal static class Ticket
             B(init);
         }
         B(Izquierda);
-        if (razonDir.Length > 0)
-            foreach (var linea in TextoPy.Envolver(razonDir, anchoC))
+        if (direccion.Length > 0)
+            foreach (var linea in TextoPy.Envolver(direccion, anchoC))
                 TxtIzq(TextoPy.Centrar(linea, anchoC));
         if (telefono.Length > 0)
         {
@@ -451,7 +451,7 @@ internal static class Ticket
             {
                 // A short label uses the fixed two-column layout. A longer label that still fits
                 // is followed directly by the value, which is pushed to the right edge.
-                if (etiqueta.Length <= ventaPad) TxtIzq(etiqueta.PadRight(ventaPad) + valor.PadLeft(ventaAncho));
+                if (etiqueta.Length <= colIzq) TxtIzq(etiqueta.PadRight(colIzq) + valor.PadLeft(colDer));
                 else TxtIzq(etiqueta + new string(' ', anchoC - etiqueta.Length - valor.Length) + valor);
             }
             else

@@ -802,8 +802,8 @@ internal class VentanaConfiguracion : DialogoBase
 
     void RespaldarAhora()
     {
-        var copias = BaseDatos.CargarConfiguracion();
-        if ((copias.GetValueOrDefault("respaldo_id") ?? "").Trim().Length == 0)
+        var config = BaseDatos.CargarConfiguracion();
+        if ((config.GetValueOrDefault("respaldo_id") ?? "").Trim().Length == 0)
         {
             Aviso.Advertencia(this, "Primero vincula el pendrive.", "Respaldo");
             return;

@@ -126,24 +126,24 @@ internal class VentanaCorte : DialogoBase
 
         // --- Panel lateral izquierdo: el desglose del día y el efectivo esperado ---
         int desgloseAncho = (anchoPanel - Escala.E(this, 12)) / 2; // mismo ancho que el panel derecho
-        // Despite its name, this is the usable inner width of each side panel (its width less 12
-        // units of margin on each side), used for row and box widths.
-        int altoAdentro = desgloseAncho - Escala.E(this, 24);      // filas a lo largo de todo el panel
+        // The usable inner width of each side panel (its width less 12 units of margin on each
+        // side), used for row and box widths.
+        int anchoAdentro = desgloseAncho - Escala.E(this, 24);      // filas a lo largo de todo el panel
         Panel desglose = new Panel { BackColor = BgCard, Location = new Point(mxBarra, yCalculado), Width = desgloseAncho };
         desglose.Controls.Add(Etiqueta("Desglose del día", 11, true, Verde, BgCard));
         desglose.Controls[0].Location = new Point(Escala.E(this, 12),
             Escala.E(this, 10) + (Escala.E(this, 28) - desglose.Controls[0].PreferredSize.Height) / 2);
         int yFila = Escala.E(this, 44);
-        _tarjeta = FilaIzq("Tarjeta:", Ambar, ref yFila, desglose, altoAdentro);
-        _efMxn = FilaIzq("Efectivo:", Verde, ref yFila, desglose, altoAdentro);
-        _efUsd = FilaIzq("Dólares:", Azul, ref yFila, desglose, altoAdentro);
-        _cambio = FilaIzq("Cambio:", Ambar, ref yFila, desglose, altoAdentro);
-        _descuentos = FilaIzq("Descuentos otorgados:", Ambar, ref yFila, desglose, altoAdentro);
-        _devoluciones = FilaIzq("Devoluciones (efectivo):", Ambar, ref yFila, desglose, altoAdentro);
-        desglose.Controls.Add(new Panel { BackColor = Colores.GrisBorde, Bounds = new Rectangle(Escala.E(this, 12), yFila + Escala.E(this, 8), altoAdentro, Math.Max(1, Escala.E(this, 1))) });
+        _tarjeta = FilaIzq("Tarjeta:", Ambar, ref yFila, desglose, anchoAdentro);
+        _efMxn = FilaIzq("Efectivo:", Verde, ref yFila, desglose, anchoAdentro);
+        _efUsd = FilaIzq("Dólares:", Azul, ref yFila, desglose, anchoAdentro);
+        _cambio = FilaIzq("Cambio:", Ambar, ref yFila, desglose, anchoAdentro);
+        _descuentos = FilaIzq("Descuentos otorgados:", Ambar, ref yFila, desglose, anchoAdentro);
+        _devoluciones = FilaIzq("Devoluciones (efectivo):", Ambar, ref yFila, desglose, anchoAdentro);
+        desglose.Controls.Add(new Panel { BackColor = Colores.GrisBorde, Bounds = new Rectangle(Escala.E(this, 12), yFila + Escala.E(this, 8), anchoAdentro, Math.Max(1, Escala.E(this, 1))) });
         yFila += Escala.E(this, 8) + Math.Max(1, Escala.E(this, 1)) + Escala.E(this, 8);
-        _espMxn = FilaIzq("Esperado en caja (MXN):", Azul, ref yFila, desglose, altoAdentro);
-        _espUsd = FilaIzq("Esperado en caja (USD):", Azul, ref yFila, desglose, altoAdentro);
+        _espMxn = FilaIzq("Esperado en caja (MXN):", Azul, ref yFila, desglose, anchoAdentro);
+        _espUsd = FilaIzq("Esperado en caja (USD):", Azul, ref yFila, desglose, anchoAdentro);
         desglose.Height = yFila + Escala.E(this, 12);
         Controls.Add(desglose);
 
@@ -157,7 +157,7 @@ internal class VentanaCorte : DialogoBase
         _conteo = conteoPanel;
         Label etConteo = Etiqueta("Conteo físico", 11, true, Verde, BgCard);
         BotonPlano btnDiferencia = Boton("Calcular diferencia", "azul", 162);
-        btnDiferencia.Location = new Point(Escala.E(this, 12) + altoAdentro - btnDiferencia.Width, Escala.E(this, 8));
+        btnDiferencia.Location = new Point(Escala.E(this, 12) + anchoAdentro - btnDiferencia.Width, Escala.E(this, 8));
         etConteo.Location = new Point(Escala.E(this, 12), Escala.E(this, 8) + (btnDiferencia.Height - etConteo.PreferredSize.Height) / 2);
         _conteo.Controls.Add(etConteo);
         _conteo.Controls.Add(btnDiferencia);
@@ -166,13 +166,13 @@ internal class VentanaCorte : DialogoBase
         Label lblUsd = Etiqueta("Contado USD $", 10, false, Fg, BgCard);
         int xEntrada = Escala.E(this, 12) + Math.Max(lblMxn.PreferredWidth, lblUsd.PreferredWidth) + Escala.E(this, 8);
         int yConteo = Escala.E(this, 46);
-        _mxn = EntradaConEtiqueta(lblMxn, ref yConteo, ref xEntrada, altoAdentro);
-        _usd = EntradaConEtiqueta(lblUsd, ref yConteo, ref xEntrada, altoAdentro);
+        _mxn = EntradaConEtiqueta(lblMxn, ref yConteo, ref xEntrada, anchoAdentro);
+        _usd = EntradaConEtiqueta(lblUsd, ref yConteo, ref xEntrada, anchoAdentro);
 
         // The result panel's top is fixed here; AjustarResultado changes only its height and the
         // height of the count panel.
         _yResultado = yConteo + Escala.E(this, 10);
-        Panel resultado = new Panel { BackColor = Color.White, Location = new Point(Escala.E(this, 12), _yResultado), Width = altoAdentro };
+        Panel resultado = new Panel { BackColor = Color.White, Location = new Point(Escala.E(this, 12), _yResultado), Width = anchoAdentro };
         _resultado = resultado;
         _hint = Etiqueta("Ingresa el conteo y calcula la diferencia.", 10, false, Fg, Color.White);
         _resMxn = Etiqueta("", 10, true, Fg, Color.White);
@@ -205,19 +205,19 @@ internal class VentanaCorte : DialogoBase
         yCalculado = nota.Bottom + Escala.E(this, 10);
 
         // --- Acciones: Guardar | Imprimir | Cerrar ---
-        const int btnCerrar = 108;        // ancho de "Cerrar"
+        const int anchoCerrar = 108;        // ancho de "Cerrar"
         const int separacionBotones = 10; // aire entre todos los botones de abajo
         BotonPlano btnImprimir = Boton("Imprimir corte", "verde", 144);
-        BotonPlano btnCerrarBtn = Boton("Cerrar", "naranja", btnCerrar);
+        BotonPlano btnCerrar = Boton("Cerrar", "naranja", anchoCerrar);
         BotonPlano btnGuardar = Boton("Guardar", "azul", 108);
         btnImprimir.Location = new Point(mxBarra, yCalculado);
-        btnCerrarBtn.Location = new Point(mxBarra + anchoPanel - btnCerrarBtn.Width, yCalculado);
-        btnGuardar.Location = new Point(btnCerrarBtn.Left - Escala.E(this, separacionBotones) - btnGuardar.Width, yCalculado);
-        Controls.AddRange(new Control[] { btnImprimir, btnCerrarBtn, btnGuardar });
+        btnCerrar.Location = new Point(mxBarra + anchoPanel - btnCerrar.Width, yCalculado);
+        btnGuardar.Location = new Point(btnCerrar.Left - Escala.E(this, separacionBotones) - btnGuardar.Width, yCalculado);
+        Controls.AddRange(new Control[] { btnImprimir, btnCerrar, btnGuardar });
 
         // Mismo ancho que las tarjetas de arriba, para uniformar con el resto del programa.
         ClientSize = new Size(Math.Max(Escala.E(this, 720), anchoPanel + 2 * mxBarra),
-                              Math.Max(Escala.E(this, 650), yCalculado + btnCerrarBtn.Height + Escala.E(this, 14)));
+                              Math.Max(Escala.E(this, 650), yCalculado + btnCerrar.Height + Escala.E(this, 14)));
         _prev.Click += (_, _) => CambiarDia(-1);
         _next.Click += (_, _) => CambiarDia(1);
         _hoy.Click += (_, _) => { _fecha = Hoy(); CargarDatos(); };
@@ -225,7 +225,7 @@ internal class VentanaCorte : DialogoBase
         btnDiferencia.Click += (_, _) => CalcularDiferencia();
         btnGuardar.Click += (_, _) => GuardarTodo();
         btnImprimir.Click += (_, _) => ImprimirCorte();
-        btnCerrarBtn.Click += (_, _) => Close();
+        btnCerrar.Click += (_, _) => Close();
 
         // Enter en el fondo pasa a los montos, y de ahí al botón de cálculo
         void AlEnter(TextBox caja, Action accion) => caja.KeyDown += (_, e) =>
@@ -662,7 +662,7 @@ internal class VentanaCorte : DialogoBase
         return valor;
     }
 
-    private Label FilaIzq(string etiqueta, Color color, ref int yFila, Panel desglose, int altoAdentro)
+    private Label FilaIzq(string etiqueta, Color color, ref int yFila, Panel desglose, int anchoAdentro)
     {
         yFila += Escala.E(this, 3);
         Label lbl = Etiqueta(etiqueta, 10, false, Fg, BgCard);
@@ -675,7 +675,7 @@ internal class VentanaCorte : DialogoBase
             BackColor = BgCard,
             UseMnemonic = false,
             TextAlign = ContentAlignment.MiddleRight,
-            Bounds = new Rectangle(Escala.E(this, 12) + altoAdentro - Escala.E(this, 150), yFila, Escala.E(this, 150), Escala.E(this, 28))
+            Bounds = new Rectangle(Escala.E(this, 12) + anchoAdentro - Escala.E(this, 150), yFila, Escala.E(this, 150), Escala.E(this, 28))
         };
         desglose.Controls.Add(lbl);
         desglose.Controls.Add(valor);
@@ -686,12 +686,12 @@ internal class VentanaCorte : DialogoBase
     }
 
     // Fila de entrada del lado derecho: etiqueta a la izquierda y caja que ocupa el resto.
-    private CampoTexto EntradaConEtiqueta(Label etiqueta, ref int yConteo, ref int xInicio, int altoAdentro)
+    private CampoTexto EntradaConEtiqueta(Label etiqueta, ref int yConteo, ref int xInicio, int anchoAdentro)
     {
         CampoTexto t = Entrada(12, 44);
         // The input box runs from xInicio to the panel's inner right edge, so both count boxes
         // line up after the wider of the two labels.
-        t.Bounds = new Rectangle(xInicio, yConteo + Escala.E(this, 4), Escala.E(this, 12) + altoAdentro - xInicio, Escala.E(this, 44));
+        t.Bounds = new Rectangle(xInicio, yConteo + Escala.E(this, 4), Escala.E(this, 12) + anchoAdentro - xInicio, Escala.E(this, 44));
         etiqueta.Location = new Point(Escala.E(this, 12), t.Top + (t.Height - etiqueta.PreferredSize.Height) / 2);
         _conteo.Controls.Add(etiqueta);
         _conteo.Controls.Add(t);

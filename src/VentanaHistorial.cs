@@ -77,14 +77,14 @@ internal class VentanaHistorial : Form
         btnEliminar.Click += (_, _) => ConfirmarEliminarVentas();
         zonaBusqueda.Controls.AddRange(
             [lblBuscar, _busqueda, lblHint, btnBuscar, btnEliminar]);
-        int dm = Escala.E(this, 15);
+        int margen = Escala.E(this, 15);
         // Los controles se posicionan explícitamente (padx/pady=(0,…), fila única)
         // para que la baseline del label coincida con el campo.
-        lblBuscar.Location = new Point(Escala.E(this, 5), dm + (Escala.E(this, 36) - lblBuscar.PreferredHeight) / 2);
-        _busqueda.Location = new Point(lblBuscar.Left + lblBuscar.PreferredWidth + Escala.E(this, 10), dm);
+        lblBuscar.Location = new Point(Escala.E(this, 5), margen + (Escala.E(this, 36) - lblBuscar.PreferredHeight) / 2);
+        _busqueda.Location = new Point(lblBuscar.Left + lblBuscar.PreferredWidth + Escala.E(this, 10), margen);
         lblHint.Location = new Point(_busqueda.Left, _busqueda.Bottom + Escala.E(this, 5));
-        btnBuscar.Location = new Point(_busqueda.Right + Escala.E(this, 10), dm + Escala.E(this, 1));
-        btnEliminar.Location = new Point(btnBuscar.Right + Escala.E(this, 10), dm + Escala.E(this, 1));
+        btnBuscar.Location = new Point(_busqueda.Right + Escala.E(this, 10), margen + Escala.E(this, 1));
+        btnEliminar.Location = new Point(btnBuscar.Right + Escala.E(this, 10), margen + Escala.E(this, 1));
         zonaBusqueda.Height = lblHint.Bottom + Escala.E(this, 10);
 
         // Columnas en el mismo orden que la tabla del Python.
@@ -352,13 +352,13 @@ internal class VentanaHistorial : Form
 
             // Ninguna fila arranca seleccionada.
             _tabla.ClearSelection();
-            var (vendido, hoyDev) = HistorialBD.NetoDevueltoDeVentas(idsVisibles);
+            var (devuelto, cambiado) = HistorialBD.NetoDevueltoDeVentas(idsVisibles);
             // The returned amounts are rounded to two decimals before subtracting from the visible
             // sum, so floating-point residue does not show as a stray cent.
-            double neto = PyMath.Round(vendido - hoyDev, 2);
+            double neto = PyMath.Round(devuelto - cambiado, 2);
             // When both returned figures are zero the breakdown is hidden and only the plain
             // visible sum is shown.
-            _totalVentas.Text = (vendido != 0 || hoyDev != 0)
+            _totalVentas.Text = (devuelto != 0 || cambiado != 0)
                 ? $"Total de ventas: {Dinero.Pesos(montoHistorial - neto)}   " +
                   $"(vendido {Dinero.Pesos(montoHistorial)} − devoluciones {Dinero.Pesos(neto)})"
                 : "Total de ventas: " + Dinero.Pesos(montoHistorial);
@@ -500,7 +500,7 @@ internal class VentanaHistorial : Form
         btnEliminar.Click += ConfirmaEliminacion;
         btnCancelar.Click += (_, _) => dlg.Close();
         // Los dos botones van en una fila de ancho fijo, centrada por el apilado.
-        var btnRowConfirm = new Panel
+        var filaBotones = new Panel
         {
             BackColor = Bg,
             Size = new Size(btnEliminar.Width + btnCancelar.Width + Escala.E(dlg, 40),
@@ -509,8 +509,8 @@ internal class VentanaHistorial : Form
         };
         btnEliminar.Location = new Point(Escala.E(dlg, 10), 0);
         btnCancelar.Location = new Point(btnEliminar.Right + Escala.E(dlg, 20), 0);
-        btnRowConfirm.Controls.Add(btnEliminar);
-        btnRowConfirm.Controls.Add(btnCancelar);
+        filaBotones.Controls.Add(btnEliminar);
+        filaBotones.Controls.Add(btnCancelar);
 
         // El mensaje se recompone a su tamaño natural antes de calcular el ancho del diálogo.
         lblMsg.Size = lblMsg.PreferredSize;
@@ -518,7 +518,7 @@ internal class VentanaHistorial : Form
             Math.Max(lblMsg.Width, Math.Max(zonaConfirmar.Width, lblWarn.PreferredWidth)));
         dlg.Apilar(Escala.E(dlg, 28), Escala.E(dlg, 20), ancho,
             (lblWarn, 0), (lblMsg, Escala.E(dlg, 20)),
-            (zonaConfirmar, Escala.E(dlg, 20)), (btnRowConfirm, Escala.E(dlg, 30)));
+            (zonaConfirmar, Escala.E(dlg, 20)), (filaBotones, Escala.E(dlg, 30)));
 
         campo.Caja.KeyDown += (_, e) =>
         {

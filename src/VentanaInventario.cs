@@ -350,16 +350,16 @@ internal class VentanaInventario : Form, IConLetrero
         DataGridViewRow fila = _tabla.SelectedRows[0];
         string sku = (fila.Cells[0].Value?.ToString() ?? "").Trim();                                       // Sku: identificador de la fila en la base
 
-        string etiquetaPrograma = (fila.Cells[1].Value?.ToString() ?? "").Trim();
-        if (etiquetaPrograma.Length == 0)
-            etiquetaPrograma = sku;
+        string etiquetaProducto = (fila.Cells[1].Value?.ToString() ?? "").Trim();
+        if (etiquetaProducto.Length == 0)
+            etiquetaProducto = sku;
 
         // The pause is released in finally, so it is undone on every path: cancel, database error,
         // product not found or success.
         Pausar(true);                                                  // mientras se confirma, el refresco automático no debe recargar la tabla de detrás
         try
         {
-            if (!Confirmacion.Mostrar(this, "PRODUCTO A ELIMINAR", etiquetaPrograma, "¿Eliminar este producto del inventario?\nEsta acción no se puede deshacer.",
+            if (!Confirmacion.Mostrar(this, "PRODUCTO A ELIMINAR", etiquetaProducto, "¿Eliminar este producto del inventario?\nEsta acción no se puede deshacer.",
                     "Sí, eliminar", "Confirmar Eliminación", true, false, false, InventarioBD.CodigoEliminar(),
                     "Introduce el código para eliminar el producto:", "Cancelar", Colores.GrisVentana))
                 return;
@@ -465,9 +465,9 @@ internal class VentanaInventario : Form, IConLetrero
             }
         };
 
-        DataGridViewTextBoxColumn col0 = Col("ID", "Cod de barras", 205f, 150, DataGridViewContentAlignment.MiddleCenter);
-        col0.DefaultCellStyle.Padding = new Padding(Escala.E(this, 4), 0, Escala.E(this, 4), 0);   // el código puede ser largo: menos aire a los lados para que quepa
-        tabla.Columns.Add(col0);
+        DataGridViewTextBoxColumn colCodigo = Col("ID", "Cod de barras", 205f, 150, DataGridViewContentAlignment.MiddleCenter);
+        colCodigo.DefaultCellStyle.Padding = new Padding(Escala.E(this, 4), 0, Escala.E(this, 4), 0);   // el código puede ser largo: menos aire a los lados para que quepa
+        tabla.Columns.Add(colCodigo);
         tabla.Columns.Add(Col("Nombre",      "Nombre", 309f, 120, DataGridViewContentAlignment.MiddleLeft));
         tabla.Columns.Add(Col("Descripción", "Descripción", 447f, 120, DataGridViewContentAlignment.MiddleLeft));
         tabla.Columns.Add(Col("Existencia",  "Existencia", 159f, 90, DataGridViewContentAlignment.MiddleCenter));

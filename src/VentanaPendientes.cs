@@ -563,13 +563,13 @@ internal class VentanaPendientes : Form
         if (!GuardarCostos())
             return;
         var config = BaseDatos.CargarConfiguracion();
-        var previo = IniciarTicket(config, "LISTA PARA ALMACEN");
+        var ticket = IniciarTicket(config, "LISTA PARA ALMACEN");
         // 10 characters are taken for cost and 8 for stock. On 48-character paper, that leaves 30
         // for the name.
-        var columnasArt = Math.Max(8, previo.Ancho - 10 - 8);
-        previo.NegritaOn();
-        previo.Txt("ARTICULO".PadRight(columnasArt) + "COSTO".PadLeft(10) + "EXIST".PadLeft(8));
-        previo.NegritaOff();
+        var columnasArt = Math.Max(8, ticket.Ancho - 10 - 8);
+        ticket.NegritaOn();
+        ticket.Txt("ARTICULO".PadRight(columnasArt) + "COSTO".PadLeft(10) + "EXIST".PadLeft(8));
+        ticket.NegritaOff();
         foreach (var (p, existencia) in pendientes)
         {
             var sku = InventarioBD.ClaveSku(p.Id);
@@ -579,11 +579,11 @@ internal class VentanaPendientes : Form
             // A cost of 0 prints as "-".
             var costoTexto = costo > 0 ? Dinero.Pesos(costo) : "-";
             var existenciaTexto = Unidades.FormatearCantidad(existencia, unidad);
-            previo.Txt(Cortar(nombre, columnasArt) + costoTexto.PadLeft(10) + existenciaTexto.PadLeft(8));
+            ticket.Txt(Cortar(nombre, columnasArt) + costoTexto.PadLeft(10) + existenciaTexto.PadLeft(8));
         }
-        previo.Txt(new string('-', previo.Ancho));
-        previo.Txt($"Productos: {pendientes.Count}");
-        Enviar(previo.Terminar(), config, "Lista para almacen");
+        ticket.Txt(new string('-', ticket.Ancho));
+        ticket.Txt($"Productos: {pendientes.Count}");
+        Enviar(ticket.Terminar(), config, "Lista para almacen");
     }
 
     private void ImprimirPendientes()
@@ -619,17 +619,17 @@ internal class VentanaPendientes : Form
         if (!GuardarPendientes(silencioso: true))
             return;
         var config = BaseDatos.CargarConfiguracion();
-        var previo = IniciarTicket(config, "PENDIENTES A SURTIR");
+        var ticket = IniciarTicket(config, "PENDIENTES A SURTIR");
         long unidades = 0;
         double totalPagar = 0;
         // On wide paper, 32 characters go to cost, stock, quantity and total. At width 48, that
         // leaves 16 for the name.
-        if (previo.Ancho >= 48)
+        if (ticket.Ancho >= 48)
         {
-            var columnasArt = Math.Max(8, previo.Ancho - 9 - 6 - 6 - 11);
-            previo.NegritaOn();
-            previo.Txt("ARTICULO".PadRight(columnasArt) + "COSTO".PadLeft(9) + "EXIST".PadLeft(6) + "PEDIR".PadLeft(6) + "TOTAL".PadLeft(11));
-            previo.NegritaOff();
+            var columnasArt = Math.Max(8, ticket.Ancho - 9 - 6 - 6 - 11);
+            ticket.NegritaOn();
+            ticket.Txt("ARTICULO".PadRight(columnasArt) + "COSTO".PadLeft(9) + "EXIST".PadLeft(6) + "PEDIR".PadLeft(6) + "TOTAL".PadLeft(11));
+            ticket.NegritaOff();
             foreach (var l in lineas)
             {
                 // Los productos que se venden por peso cuentan como una unidad.
@@ -640,46 +640,46 @@ internal class VentanaPendientes : Form
                 totalPagar += totalLinea;
                 var costo = l.Costo > 0 ? Dinero.Pesos(l.Costo) : "-";
                 var total = l.Costo > 0 ? Dinero.Pesos(totalLinea) : "-";
-                previo.Txt(Cortar(l.Nombre, columnasArt) + costo.PadLeft(9) + l.Existencia.PadLeft(6) + l.Pedir.PadLeft(6) + total.PadLeft(11));
+                ticket.Txt(Cortar(l.Nombre, columnasArt) + costo.PadLeft(9) + l.Existencia.PadLeft(6) + l.Pedir.PadLeft(6) + total.PadLeft(11));
             }
         }
         else
         {
             // Papel de 58 mm: el costo y el importe se van en una segunda línea.
-            var columnasArt = Math.Max(8, previo.Ancho - 8 - 7);
-            previo.NegritaOn();
-            previo.Txt("ARTICULO".PadRight(columnasArt) + "EXIST.".PadLeft(8) + "PEDIR".PadLeft(7));
-            previo.NegritaOff();
+            var columnasArt = Math.Max(8, ticket.Ancho - 8 - 7);
+            ticket.NegritaOn();
+            ticket.Txt("ARTICULO".PadRight(columnasArt) + "EXIST.".PadLeft(8) + "PEDIR".PadLeft(7));
+            ticket.NegritaOff();
             foreach (var l in lineas)
             {
                 unidades += Unidades.SeVendePorPeso(l.Unidad) ? 1 : (long)l.Cantidad;
                 var totalLinea = Dinero.RedondearImporte(l.Cantidad * l.Costo);
                 totalPagar += totalLinea;
-                previo.Txt(Cortar(l.Nombre, columnasArt) + l.Existencia.PadLeft(8) + l.Pedir.PadLeft(7));
+                ticket.Txt(Cortar(l.Nombre, columnasArt) + l.Existencia.PadLeft(8) + l.Pedir.PadLeft(7));
                 if (l.Costo > 0)
                 {
                     var detalle = $"{l.Pedir} x {Dinero.Pesos(l.Costo)}";
                     var importe = Dinero.Pesos(totalLinea);
                     // The gap is at least one space, so a long detail still stays apart from the
                     // amount, although the line may overflow.
-                    var colDet = Math.Max(1, previo.Ancho - 3 - detalle.Length - importe.Length);
-                    previo.Txt("   " + detalle + new string(' ', colDet) + importe);
+                    var colDet = Math.Max(1, ticket.Ancho - 3 - detalle.Length - importe.Length);
+                    ticket.Txt("   " + detalle + new string(' ', colDet) + importe);
                 }
             }
         }
-        previo.Txt(new string('-', previo.Ancho));
-        previo.Txt($"Productos: {lineas.Count}");
-        previo.NegritaOn();
-        previo.Txt($"Total de unidades a pedir: {unidades}");
+        ticket.Txt(new string('-', ticket.Ancho));
+        ticket.Txt($"Productos: {lineas.Count}");
+        ticket.NegritaOn();
+        ticket.Txt($"Total de unidades a pedir: {unidades}");
         // The grand total is omitted when every listed cost is 0.
         if (totalPagar > 0)
         {
             var etiqueta = "TOTAL A PAGAR:";
             var importe = Dinero.Pesos(totalPagar);
-            previo.Txt(etiqueta + new string(' ', Math.Max(1, previo.Ancho - etiqueta.Length - importe.Length)) + importe);
+            ticket.Txt(etiqueta + new string(' ', Math.Max(1, ticket.Ancho - etiqueta.Length - importe.Length)) + importe);
         }
-        previo.NegritaOff();
-        Enviar(previo.Terminar(), config, "Pendientes a Surtir");
+        ticket.NegritaOff();
+        Enviar(ticket.Terminar(), config, "Pendientes a Surtir");
     }
 
     private void AlCerrar(object? sender, FormClosingEventArgs e)

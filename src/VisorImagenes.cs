@@ -165,10 +165,10 @@ internal class VisorImagenes : Form
 
             // Names longer than 18 characters are cut to 15 plus "...", so the result is never
             // longer than 18.
-            var nombreLargo = nombre.Length > 18 ? nombre[..15] + "..." : nombre;
+            var nombreCorto = nombre.Length > 18 ? nombre[..15] + "..." : nombre;
             var etiqueta = new Label
             {
-                Text = nombreLargo, Font = Escala.Letra(11), ForeColor = Colores.VentanaTexto, AutoSize = true,
+                Text = nombreCorto, Font = Escala.Letra(11), ForeColor = Colores.VentanaTexto, AutoSize = true,
                 UseMnemonic = false, MaximumSize = new Size(_tam, 0),
             };
             var btnEliminar = new BotonPlano("Eliminar", "rojo", 12) { Size = new Size(Escala.E(this, 100), Escala.E(this, 34)) };
