@@ -17,7 +17,7 @@ internal static class ConfigImpresora
             dlg.QuitarFranja();
             int ancho = Escala.E(dlg, 420);
 
-            Label Se(string t, float pt, FontStyle e = FontStyle.Regular, int max = 0)
+            Label Etiqueta(string t, float pt, FontStyle e = FontStyle.Regular, int max = 0)
             {
                 var lb = new Label
                 {
@@ -28,17 +28,17 @@ internal static class ConfigImpresora
                 return lb;
             }
 
-            var lblTitulo = Se("Impresora de tickets", 14f, FontStyle.Bold);
+            var lblTitulo = Etiqueta("Impresora de tickets", 14f, FontStyle.Bold);
             lblTitulo.Anchor = AnchorStyles.Top;
 
-            var lblSubtitulo = Se("Impresora y tamaño de papel para los tickets.", 11f);
+            var lblSubtitulo = Etiqueta("Impresora y tamaño de papel para los tickets.", 11f);
             lblSubtitulo.Anchor = AnchorStyles.Top;
 
             var campos = new Panel { BackColor = bg, Width = ancho };
             int y = 0;
             // Draws a separator line and advances the running y past it; fields placed afterwards
             // start below the line.
-            void SF()
+            void Separador()
             {
                 y += Escala.E(dlg, 14);
                 campos.Controls.Add(new Panel
@@ -50,21 +50,21 @@ internal static class ConfigImpresora
             }
             // Places a control at the current y without advancing it; each caller moves y past the
             // row itself.
-            void SG(Control c, int x, int espacioArriba = 0)
+            void Colocar(Control c, int x, int espacioArriba = 0)
             {
                 c.Location = new Point(x, y + espacioArriba);
                 campos.Controls.Add(c);
             }
 
-            var secImprimir = Se("Impresora de tickets", 12f, FontStyle.Bold);
-            SG(secImprimir, 0, 0);
+            var secImprimir = Etiqueta("Impresora de tickets", 12f, FontStyle.Bold);
+            Colocar(secImprimir, 0, 0);
             y += secImprimir.PreferredHeight + Escala.E(dlg, 4);
             // Label column width is the widest of the three labels plus padding, so every field
             // starts at the same x and none of the labels is clipped.
             int ancho_etq = new[] { "Impresora:", "Tamaño papel:", "1 USD equivale a (MXN):" }
                 .Max(t => TextRenderer.MeasureText(t, Escala.Letra(11f)).Width)
                 + Escala.E(dlg, 6) + Escala.E(dlg, 10);
-            var lblImp = Se("Impresora:", 11f);
+            var lblImp = Etiqueta("Impresora:", 11f);
             var combo = new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDownList, Font = Escala.Letra(10f),
@@ -81,11 +81,11 @@ internal static class ConfigImpresora
             // Row height is at least 36 scaled pixels; label and combo are each centred vertically
             // inside it, whichever is taller.
             int altoImp = Math.Max(Escala.E(dlg, 36), combo.PreferredHeight);
-            SG(lblImp, 0, (altoImp - lblImp.PreferredHeight) / 2 + Escala.E(dlg, 6));
-            SG(combo, ancho_etq, (altoImp - combo.PreferredHeight) / 2 + Escala.E(dlg, 6));
+            Colocar(lblImp, 0, (altoImp - lblImp.PreferredHeight) / 2 + Escala.E(dlg, 6));
+            Colocar(combo, ancho_etq, (altoImp - combo.PreferredHeight) / 2 + Escala.E(dlg, 6));
             y += altoImp + Escala.E(dlg, 12);
 
-            var lblPapel = Se("Tamaño papel:", 11f);
+            var lblPapel = Etiqueta("Tamaño papel:", 11f);
             var r58 = new RadioButton
             {
                 Text = "58 mm", Font = Escala.Letra(11f), ForeColor = texto, BackColor = bg,
@@ -96,16 +96,16 @@ internal static class ConfigImpresora
                 Text = "80 mm", Font = Escala.Letra(11f), ForeColor = texto, BackColor = bg,
                 AutoSize = true, Checked = config.GetValueOrDefault("papel") != "58",
             };
-            SG(lblPapel, 0, Escala.E(dlg, 6));
-            SG(r58, ancho_etq, Escala.E(dlg, 4));
-            SG(r80, ancho_etq + r58.PreferredSize.Width + Escala.E(dlg, 20), Escala.E(dlg, 4));
+            Colocar(lblPapel, 0, Escala.E(dlg, 6));
+            Colocar(r58, ancho_etq, Escala.E(dlg, 4));
+            Colocar(r80, ancho_etq + r58.PreferredSize.Width + Escala.E(dlg, 20), Escala.E(dlg, 4));
             y += Math.Max(lblPapel.PreferredHeight, r58.PreferredSize.Height) + Escala.E(dlg, 12);
-            SF();
+            Separador();
 
-            var secTipoCambio = Se("Tipo de Cambio", 12f, FontStyle.Bold);
-            SG(secTipoCambio, 0, 0);
+            var secTipoCambio = Etiqueta("Tipo de Cambio", 12f, FontStyle.Bold);
+            Colocar(secTipoCambio, 0, 0);
             y += secTipoCambio.PreferredHeight + Escala.E(dlg, 4);
-            var lblTC = Se("1 USD equivale a (MXN):", 11f);
+            var lblTC = Etiqueta("1 USD equivale a (MXN):", 11f);
             var tipoCambio = new CampoTexto(Escala.Letra(11f), Color.White, Colores.GrisBorde, 8, 1)
             {
                 Size = new Size(ancho - ancho_etq, Escala.E(dlg, 36)),
@@ -114,12 +114,12 @@ internal static class ConfigImpresora
             // A missing exchange rate shows 18.50 as the starting value; it is only stored once
             // the user saves.
             tipoCambio.Caja.Text = config.GetValueOrDefault("tipo_cambio") ?? "18.50";
-            SG(lblTC, 0, Escala.E(dlg, 6) + (Escala.E(dlg, 36) - lblTC.PreferredHeight) / 2);
-            SG(tipoCambio, ancho_etq, Escala.E(dlg, 6));
+            Colocar(lblTC, 0, Escala.E(dlg, 6) + (Escala.E(dlg, 36) - lblTC.PreferredHeight) / 2);
+            Colocar(tipoCambio, ancho_etq, Escala.E(dlg, 6));
             y += Escala.E(dlg, 48);
-            var lblAyuda = Se("Se usa para calcular el cambio cuando el cliente paga en dólares.", 11f,
+            var lblAyuda = Etiqueta("Se usa para calcular el cambio cuando el cliente paga en dólares.", 11f,
                               max: Escala.E(dlg, 380));
-            SG(lblAyuda, 0);
+            Colocar(lblAyuda, 0);
             y += lblAyuda.PreferredHeight;
             // The panel height is the final y, so the panel fits every row that was laid out.
             campos.Height = y;

@@ -45,9 +45,9 @@ internal static class Devolucion
 
             var titulo = Etiqueta("Devolución de la venta " + folioVenta, 13, FontStyle.Bold, texto, centrado: true);
             var subtitulo = Etiqueta(Fechas.Legible(venta.FechaHora), 11, FontStyle.Regular, texto, centrado: true);
-            var ancla1 = Etiqueta("1. ¿Qué devuelve el cliente?", 11, FontStyle.Bold, Colores.VentanaAmbar);
+            var tituloDev = Etiqueta("1. ¿Qué devuelve el cliente?", 11, FontStyle.Bold, Colores.VentanaAmbar);
 
-            (Panel fila, CampoTexto campo) MakeCampo()
+            (Panel fila, CampoTexto campo) CrearCampo()
             {
                 var fila = new Panel { BackColor = Bg, Width = ancho };
                 var etiqueta = Etiqueta("Sku o nombre:", 10, FontStyle.Regular, texto);
@@ -66,7 +66,7 @@ internal static class Devolucion
                 return (fila, campo);
             }
 
-            var (pDev, campoDev) = MakeCampo();
+            var (pDev, campoDev) = CrearCampo();
             // This text is built once when the dialog opens. It shows what was left to return
             // before this dialog, and it does not change as lines are added below.
             var enVenta = Etiqueta("En esta venta: " + string.Join("  ·  ",
@@ -81,8 +81,8 @@ internal static class Devolucion
             tablaDev.Size = new Size(ancho, TablaGris.AltoParaRenglones(tablaDev, 5));
             var ayudaDev = Etiqueta("↑↓ Navegar • + / − Cantidad • Supr Quitar", 11, FontStyle.Regular, texto);
 
-            var ancla2 = Etiqueta("2. ¿Qué se lleva a cambio? (opcional)", 11, FontStyle.Bold, Colores.VentanaAmbar);
-            var (pCam, campoCam) = MakeCampo();
+            var tituloCam = Etiqueta("2. ¿Qué se lleva a cambio? (opcional)", 11, FontStyle.Bold, Colores.VentanaAmbar);
+            var (pCam, campoCam) = CrearCampo();
 
             var tablaCam = TablaGris.Crear(dlg,
             [
@@ -553,9 +553,9 @@ internal static class Devolucion
             var controles = new List<(Control c, int gap)>
             {
                 (titulo, 0), (subtitulo, 0),
-                (ancla1, Escala.E(dlg, 12)), (pDev, Escala.E(dlg, 4)), (enVenta, Escala.E(dlg, 4)),
+                (tituloDev, Escala.E(dlg, 12)), (pDev, Escala.E(dlg, 4)), (enVenta, Escala.E(dlg, 4)),
                 (tablaDev, Escala.E(dlg, 4)), (ayudaDev, Escala.E(dlg, 3)),
-                (ancla2, Escala.E(dlg, 14)), (pCam, Escala.E(dlg, 4)), (tablaCam, Escala.E(dlg, 6)), (ayudaCam, Escala.E(dlg, 3)),
+                (tituloCam, Escala.E(dlg, 14)), (pCam, Escala.E(dlg, 4)), (tablaCam, Escala.E(dlg, 6)), (ayudaCam, Escala.E(dlg, 3)),
                 (resumenFila, Escala.E(dlg, 14)),
                 (filaBotones, Escala.E(dlg, 16))
             };

@@ -22,8 +22,8 @@ internal static class DialogoPeso
     public static double? Pedir(IWin32Window? padre, string nombre, double precioKilo, double stockDisponible)
     {
         Color bg = Colores.Ventana, bgCard = Colores.VentanaSuave,
-            texto = Colores.VentanaTexto, texto2 = Colores.VentanaTenue;
-        Color verde = C("#1f9d70"), verdeHover = C("#178a61"), rojo = C("#d9534f"), rojo2 = C("#c33c38");
+            texto = Colores.VentanaTexto, tenue = Colores.VentanaTenue;
+        Color verde = C("#1f9d70"), verdeHover = C("#178a61"), rojo = C("#d9534f"), rojoOscuro = C("#c33c38");
 
         // A non-finite price becomes 0. Then every amount works out to 0, and typing an amount
         // leaves the kilos empty instead of dividing by zero.
@@ -40,7 +40,7 @@ internal static class DialogoPeso
             Escala.E(dlg, 380));
         var precio = Etiqueta(Dinero.Pesos(precioKilo) + " el kilo", 12f, FontStyle.Regular, texto, 0);
         var disponible = Etiqueta("Hay " + Unidades.FormatearCantidad(stockDisponible, "KG") + " kg en existencia",
-            10f, FontStyle.Regular, texto2, 0);
+            10f, FontStyle.Regular, tenue, 0);
         tarjeta.Controls.AddRange(new Control[] { titulo, precio, disponible });
 
         var campos = new Panel { BackColor = bg };
@@ -48,26 +48,26 @@ internal static class DialogoPeso
         // labels line up at the same width.
         int anchoEtiqueta = Math.Max(Escala.E(dlg, 70),
             TextRenderer.MeasureText("Importe:", Escala.Letra(11f, FontStyle.Bold)).Width + Escala.E(dlg, 4));
-        (Label t, CampoTexto fKilos, Label u) = Linea("Kilos:", "kg");
-        (Label t2, CampoTexto fImporte, Label u2) = Linea("Importe:", "pesos");
+        (Label tKilos, CampoTexto fKilos, Label uKilos) = Linea("Kilos:", "kg");
+        (Label tImporte, CampoTexto fImporte, Label uImporte) = Linea("Importe:", "pesos");
         int altoCampo = Escala.E(dlg, 60);
         foreach ((Label et, CampoTexto caja, Label uni, int y) in new[]
                  {
-                     (t, fKilos, u, Escala.E(dlg, 6)),
-                     (t2, fImporte, u2, Escala.E(dlg, 6) + altoCampo),
+                     (tKilos, fKilos, uKilos, Escala.E(dlg, 6)),
+                     (tImporte, fImporte, uImporte, Escala.E(dlg, 6) + altoCampo),
                  })
         {
             et.Location = new Point(0, y);
             caja.Location = new Point(et.Right + Escala.E(dlg, 10), y);
             uni.Location = new Point(caja.Right + Escala.E(dlg, 6), y);
         }
-        campos.Size = new Size(u.Right, Escala.E(dlg, 6) + altoCampo + Escala.E(dlg, 54));
+        campos.Size = new Size(uKilos.Right, Escala.E(dlg, 6) + altoCampo + Escala.E(dlg, 54));
 
         var aviso = new Label
         {
             Text = "",
             Font = Escala.Letra(10f, FontStyle.Bold),
-            ForeColor = rojo2,
+            ForeColor = rojoOscuro,
             BackColor = bg,
             AutoSize = false,
             TextAlign = ContentAlignment.TopCenter,
@@ -94,7 +94,7 @@ internal static class DialogoPeso
         {
             Text = "↑ ↓  cambiar de campo y limpiar    ·    Enter  agregar    ·    Esc  cancelar",
             Font = Escala.Letra(9f, FontStyle.Regular),
-            ForeColor = texto2,
+            ForeColor = tenue,
             BackColor = bg,
             AutoSize = true,
             Anchor = AnchorStyles.Top,

@@ -134,14 +134,14 @@ internal static class Diseno
             if (medidas.Length == 0) return;
             // La pastilla de cada tecla: un poco más alta que su texto y centrada en la banda.
             var altoTecla = medidas[0].k.Height + Escala.E(d, 8);
-            var relleno2 = new SolidBrush(System.Drawing.ColorTranslator.FromHtml("#DEEEFF"));
+            var brochaTecla = new SolidBrush(System.Drawing.ColorTranslator.FromHtml("#DEEEFF"));
             try
             {
                 for (var i = 0; i < atajos.Length; i++)
                 {
                     var rect = new Rectangle(x, (pie.Height - altoTecla) / 2, medidas[i].k.Width + 2 * relleno, altoTecla);
                     using (var ruta = Escala.Redondeado(rect, Escala.E(d, 6)))
-                        g.FillPath(relleno2, ruta);
+                        g.FillPath(brochaTecla, ruta);
                     TextRenderer.DrawText(g, atajos[i].Tecla, letraTecla, rect, Colores.Tinta,
                         sinMargen | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     x = rect.Right + hueco;
@@ -152,7 +152,7 @@ internal static class Diseno
             finally
             {
                 // The brush is created once per paint and freed here even if drawing throws.
-                relleno2.Dispose();
+                brochaTecla.Dispose();
             }
         };
 

@@ -122,15 +122,15 @@ static class Iconos {
         double paso = Math.PI / 4;
         var dientes = new List<PointF>();
         for (int i = 0; i < 8; i++) {
-            // Each tooth is centred at sg, starting at the top (-π/2) and stepping 45° clockwise
+            // Each tooth is centred at centroDiente, starting at the top (-π/2) and stepping 45° clockwise
             // on screen. The five points trace the rising flank, the tip, the falling flank, and
             // the valley up to the halfway point before the next tooth.
-            double sg = i * paso - Math.PI / 2;
-            dientes.Add(Polar(sg - 0.30 * paso, interior));
-            dientes.Add(Polar(sg - 0.17 * paso, exterior));
-            dientes.Add(Polar(sg + 0.17 * paso, exterior));
-            dientes.Add(Polar(sg + 0.30 * paso, interior));
-            dientes.Add(Polar(sg + 0.5 * paso, interior));
+            double centroDiente = i * paso - Math.PI / 2;
+            dientes.Add(Polar(centroDiente - 0.30 * paso, interior));
+            dientes.Add(Polar(centroDiente - 0.17 * paso, exterior));
+            dientes.Add(Polar(centroDiente + 0.17 * paso, exterior));
+            dientes.Add(Polar(centroDiente + 0.30 * paso, interior));
+            dientes.Add(Polar(centroDiente + 0.5 * paso, interior));
         }
         // The hub circle is added to the same path as the teeth. Under the path's default
         // alternate fill it becomes a hole, and with conPunto a smaller circle inside it is filled
@@ -298,19 +298,19 @@ static class Iconos {
         var izq = P(r, 0.14f, 0.47f);
         var der = P(r, 0.86f, 0.47f);
         var centro = P(r, 0.5f, 0.6f);
-        var bIzq = P(r, 0.17f, 0.8f);
-        var bAba = P(r, 0.5f, 0.96f);
-        var bDer = P(r, 0.83f, 0.8f);
+        var izqBajo = P(r, 0.17f, 0.8f);
+        var abajo = P(r, 0.5f, 0.96f);
+        var derBajo = P(r, 0.83f, 0.8f);
         // The darker back face is drawn first so the front faces and flaps cover its lower edges.
         using (var lateral = new SolidBrush(Mezclar(c, Color.Black, 0.28f))) g.FillPolygon(lateral, new[] { izq, arriba, der, centro });
         using (var cuerpo = new SolidBrush(c)) {
-            g.FillPolygon(cuerpo, new[] { izq, centro, bAba, bIzq });
-            g.FillPolygon(cuerpo, new[] { centro, der, bDer, bAba });
+            g.FillPolygon(cuerpo, new[] { izq, centro, abajo, izqBajo });
+            g.FillPolygon(cuerpo, new[] { centro, der, derBajo, abajo });
             g.FillPolygon(cuerpo, new[] { izq, centro, P(r, 0.36f, 0.71f), P(r, 0.0f, 0.58f) });
             g.FillPolygon(cuerpo, new[] { centro, der, P(r, 1.0f, 0.58f), P(r, 0.64f, 0.71f) });
         }
         using (var union = Pluma(Color.White, r.Width * 0.035f)) {
-            g.DrawLine(union, izq, centro); g.DrawLine(union, centro, der); g.DrawLine(union, P(r, 0.5f, 0.64f), bAba);
+            g.DrawLine(union, izq, centro); g.DrawLine(union, centro, der); g.DrawLine(union, P(r, 0.5f, 0.64f), abajo);
         }
         // Círculo con cruz sobre la caja
         var cruz = P(r, 0.5f, 0.19f);

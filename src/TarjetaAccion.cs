@@ -65,9 +65,9 @@ sealed class TarjetaAccion : Control
             if (tam.Height <= altoL * 2 && tam.Width <= ancho) break;
         }
         using Font fuenteTecla = Escala.Letra(9.5f, FontStyle.Regular, "Segoe UI");
-        Size tt = TextRenderer.MeasureText(g, _tecla, fuenteTecla, Size.Empty,
+        Size medidaTecla = TextRenderer.MeasureText(g, _tecla, fuenteTecla, Size.Empty,
             TextFormatFlags.NoPadding | TextFormatFlags.SingleLine);
-        Rectangle insignia = new(0, 0, tt.Width + Escala.E(this, 18), tt.Height + Escala.E(this, 8));
+        Rectangle insignia = new(0, 0, medidaTecla.Width + Escala.E(this, 18), medidaTecla.Height + Escala.E(this, 8));
         int hueco = Escala.E(this, 8);
         // The title and badge are centred together as one block in the card height.
         int top = (int)(area.Y + (area.Height - (tam.Height + hueco + insignia.Height)) / 2f);

@@ -107,8 +107,8 @@ internal class TextoDesplazante : Control
         double x = Width - _desplazamiento;
         double retroceso = Math.Max(0, Math.Floor(-x / _anchoTexto));
         int xInicio = (int)(x + retroceso * _anchoTexto);
-        int altoTexto2 = TextRenderer.MeasureText("Ag", Font).Height;
-        int y = (Height - altoTexto2) / 2;
+        int altoLinea = TextRenderer.MeasureText("Ag", Font).Height;
+        int y = (Height - altoLinea) / 2;
         var flags = TextFormatFlags.NoPadding | TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix;
         TextRenderer.DrawText(e.Graphics, _textoCompleto, Font, new Point(xInicio, y), ForeColor, flags);
         // A second copy is drawn right after the first, so the gap left as the first one scrolls

@@ -94,9 +94,9 @@ internal static class VentanaExistencia
                 lblStock.Location = new Point(ancho - Escala.E(dlg, 10) - lblStock.PreferredSize.Width, top);
                 // The quantity row goes below whichever is taller, the wrapped name or the stock
                 // label.
-                int top2 = top + Math.Max(lblNombre.PreferredSize.Height, lblStock.PreferredSize.Height) + Escala.E(dlg, 4) + Escala.E(dlg, 5);
-                lblCantidad.SetBounds(Escala.E(dlg, 10), top2, anchoEtiqueta, Escala.E(dlg, 36));
-                campoCantidad.SetBounds(xCampo, top2, Escala.E(dlg, 80), Escala.E(dlg, 36));
+                int topCantidad = top + Math.Max(lblNombre.PreferredSize.Height, lblStock.PreferredSize.Height) + Escala.E(dlg, 4) + Escala.E(dlg, 5);
+                lblCantidad.SetBounds(Escala.E(dlg, 10), topCantidad, anchoEtiqueta, Escala.E(dlg, 36));
+                campoCantidad.SetBounds(xCampo, topCantidad, Escala.E(dlg, 80), Escala.E(dlg, 36));
                 panel.Height = campoCantidad.Bottom + Escala.E(dlg, 5);
                 botones.Top = panel.Bottom + Escala.E(dlg, 10);
                 // Before the handle exists the height is set once, after Apilar. Afterwards every
