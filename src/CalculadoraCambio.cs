@@ -792,7 +792,7 @@ internal class CalculadoraCambio : DialogoBase
         }
         finally
         {
-            dlg?.Dispose();
+            dlg.Dispose();
         }
     }
 

@@ -191,7 +191,7 @@ internal static class ConfigImpresora
         {
             // The dialog is disposed even when building or showing it throws, so its controls and
             // fonts are released.
-            dlg?.Dispose();
+            dlg.Dispose();
         }
     }
 }

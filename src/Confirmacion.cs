@@ -113,8 +113,7 @@ namespace ZalraFen
             System.Windows.Forms.Panel? codigoSeccion = null;
             if (codigoRequerido.Length > 0)
             {
-                var seccionCodigo = new System.Windows.Forms.Panel { BackColor = fondoT };
-                codigoSeccion = seccionCodigo;
+                codigoSeccion = new System.Windows.Forms.Panel { BackColor = fondoT };
                 var titCodigo = new System.Windows.Forms.Label
                 {
                     Text = etiquetaCodigo,
@@ -132,12 +131,12 @@ namespace ZalraFen
                 campoCodigo.Caja.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
                 campoCodigo.Caja.PasswordChar = '•';   // el código no se lee por encima del hombro
                 campoCodigo.Caja.ForeColor = texto;
-                seccionCodigo.Controls.Add(titCodigo);
-                seccionCodigo.Controls.Add(campoCodigo);
+                codigoSeccion.Controls.Add(titCodigo);
+                codigoSeccion.Controls.Add(campoCodigo);
                 // The tuple is unpacked later to measure and position after the final width is
                 // known.
-                seccionCodigo.Tag = (titCodigo, campoCodigo);
-                bloques.Add((seccionCodigo, Escala.E(dlg, 18)));
+                codigoSeccion.Tag = (titCodigo, campoCodigo);
+                bloques.Add((codigoSeccion, Escala.E(dlg, 18)));
             }
 
             // Cancelar is always red, in any mode. Only Aceptar takes the mode's accent.
@@ -186,7 +185,7 @@ namespace ZalraFen
                     bool encima = idx == seleccion && activo;
                     b.Habilitado = activo;
                     b.Fondo = b.Encima = encima ? hover : normal;
-                    b.Contorno = encima ? (System.Drawing.Color?)texto : null; // el seleccionado se marca con contorno
+                    b.Contorno = encima ? texto : null; // el seleccionado se marca con contorno
                     b.Repintar();
                 }
             }

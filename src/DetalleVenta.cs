@@ -219,7 +219,7 @@ class DetalleVenta : Form
         }
 
         // With exactly one note it is reprinted directly, without the picker dialog.
-        if (notas.Count == 1) { Reimprimir(notas[0].Item1); return; }
+        if (notas.Count == 1) { Reimprimir(notas[0].Folio); return; }
 
         using var dlg = new DialogoBase("Notas de devolución", Bg, Bg);
         dlg.QuitarFranja();

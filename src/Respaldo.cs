@@ -747,8 +747,7 @@ internal static class Respaldo
                     continue;
                 }
                 var copia = copias[0];
-                var lugar = padre;
-                if (Confirmacion.Pregunta(lugar,
+                if (Confirmacion.Pregunta(padre,
                     "Este equipo no tiene información cargada.\n\n" +
                     "El pendrive conectado sí tiene un respaldo:\n\n" +
                     copia.Fecha.ToString("dd/MM/yyyy", Inv) + "  a las  " + copia.Fecha.ToString("HH:mm", Inv) + "\n" +

@@ -184,7 +184,7 @@ internal class TablaCarrito : TablaDiseno
                 g.DrawPath(orilla, camino);
             }
             using var trazo = new Pen(Colores.Tinta, Math.Max(1.5f, Escala.E(this, 2))) { StartCap = LineCap.Round, EndCap = LineCap.Round };
-            var radio = (float)Escala.E(this, 6.5);
+            float radio = Escala.E(this, 6.5);
             var centroY = menos.Top + menos.Height / 2f;
             var centroMenos = menos.Left + menos.Width / 2f;
             var centroMas = mas.Left + mas.Width / 2f;

@@ -63,7 +63,7 @@ internal class TablaDiseno : DataGridView
         // Row headers (column −1) and cells another handler has already painted are left to the
         // default painting.
         if (e.Handled || e.ColumnIndex < 0 || e.Graphics is null) return;
-        if (e.RowIndex < 0) PintarEncabezado(e.Graphics!, e.CellBounds, e.ColumnIndex);
+        if (e.RowIndex < 0) PintarEncabezado(e.Graphics, e.CellBounds, e.ColumnIndex);
         else PintarCelda(e);
         e.Handled = true;
     }
@@ -134,7 +134,7 @@ internal class TablaDiseno : DataGridView
         }
         finally
         {
-            fondo?.Dispose();
+            fondo.Dispose();
         }
     }
 

@@ -335,16 +335,14 @@ internal static class Ticket
         B(NegritaOff);
         Txt("");
 
-        var devF = fecha;
-        var devH = hora;
         // If the folio is empty or the line does not fit, "Folio: " is printed with nothing after
         // it, and the date and time go on the next line.
-        var devLinea = LineaFolioFechaHora(folio, devF, devH, anchoC);
+        var devLinea = LineaFolioFechaHora(folio, fecha, hora, anchoC);
         if (devLinea != null) TxtIzq(devLinea);
         else
         {
             TxtIzq("Folio: " + folio);
-            TxtIzq(devF + "   " + devH);
+            TxtIzq(fecha + "   " + hora);
         }
         if (folioVenta.Length > 0) TxtIzq("Venta original: " + folioVenta);
         Txt(sep);
@@ -358,9 +356,7 @@ internal static class Ticket
         if (cambios.Count > 0)
         {
             Txt(sep);
-            var (mc, pc) = Seccion("SE LLEVA A CAMBIO:", cambios);
-            montoCambio = mc;
-            double piezasCambio = pc;
+            (montoCambio, var piezasCambio) = Seccion("SE LLEVA A CAMBIO:", cambios);
             Txt("");
             Valor("Articulos entregados:", Cuenta(piezasCambio));
             Valor("Valor del cambio:", Pesos(montoCambio));

@@ -161,8 +161,7 @@ internal static class VentaBD
                 if (PyMath.Round(stock - cantidadVendida, 3) < 0)
                 {
                     tx.Rollback();
-                    var error = "Error de Stock";
-                    return (null, (error, $"Stock insuficiente para '{(item.Nombre.Length > 0 ? item.Nombre : sku)}'. " +
+                    return (null, ("Error de Stock", $"Stock insuficiente para '{(item.Nombre.Length > 0 ? item.Nombre : sku)}'. " +
                                           $"Disponible: {Unidades.FormatearCantidad(stock, unidad)}, " +
                                           $"Solicitado: {Unidades.FormatearCantidad(cantidadVendida, unidad)}"));
                 }

@@ -261,12 +261,11 @@ internal class VentanaConfiguracion : DialogoBase
             0, Escala.E(this, 12));
 
         // Cuando cambia el tamaño del mensaje, se reacomodan los botones debajo de él
-        var panelBotonesR = new Panel
+        _botonesRespaldo = new Panel
         {
             BackColor = Fondo,
             Size = new Size(anchoPagina, Escala.E(this, altoBoton)),
         };
-        _botonesRespaldo = panelBotonesR;
         // The status label resizes with its text because it is AutoSize. The buttons move to stay
         // 12 px below it, whether it shows one line or two.
         _estadoRespaldo.SizeChanged += (_, _) =>
@@ -895,21 +894,20 @@ internal class VentanaConfiguracion : DialogoBase
             string nombre = c.Nombre == "Datos_actual.db" ? $"{c.Nombre}   (la más reciente)" :
                 conFecha ? $"{c.Nombre}   (copia del día)" : c.Nombre;
 
-            string contenido, aviso;
+            string contenido;
             bool vaciaODudosa;
             // A null summary means the copy could not be read. Zero products is flagged as empty
             // or doubtful, and these rows are shown in red.
             if (c.Resumen is not (int productos, int ventas)) (contenido, vaciaODudosa) = ("no se pudo leer", true);
             else if (productos == 0) { contenido = ventas == 0 ? "VACÍA — no sirve" : $"sin productos ({ventas} ventas) — dudosa"; vaciaODudosa = true; }
             else { contenido = $"{productos} productos · {ventas} ventas"; vaciaODudosa = false; }
-            aviso = contenido;
             // Records the first row, in list order, that holds real data. Shown uses it to
             // preselect that row.
             if (!vaciaODudosa) primeraConDatos ??= i;
 
             // Rows are added in the same order as copias, so a row index maps back to its copy in
             // Restaurar.
-            int fila = tabla.Rows.Add(nombre, c.Fecha.ToString("dd/MM/yyyy HH:mm", Inv), aviso);
+            int fila = tabla.Rows.Add(nombre, c.Fecha.ToString("dd/MM/yyyy HH:mm", Inv), contenido);
             if (vaciaODudosa) tabla.Rows[fila].DefaultCellStyle.ForeColor = rojo;
         }
 

@@ -148,13 +148,12 @@ internal class VentanaCorte : DialogoBase
         Controls.Add(desglose);
 
         // --- Conteo físico y diferencia ---
-        Panel conteoPanel = new Panel
+        _conteo = new Panel
         {
             BackColor = BgCard,
             Location = new Point(mxBarra + desgloseAncho + Escala.E(this, 12), yCalculado),
             Width = desgloseAncho
         };
-        _conteo = conteoPanel;
         Label etConteo = Etiqueta("Conteo físico", 11, true, Verde, BgCard);
         BotonPlano btnDiferencia = Boton("Calcular diferencia", "azul", 162);
         btnDiferencia.Location = new Point(Escala.E(this, 12) + anchoAdentro - btnDiferencia.Width, Escala.E(this, 8));
@@ -172,8 +171,7 @@ internal class VentanaCorte : DialogoBase
         // The result panel's top is fixed here; AjustarResultado changes only its height and the
         // height of the count panel.
         _yResultado = yConteo + Escala.E(this, 10);
-        Panel resultado = new Panel { BackColor = Color.White, Location = new Point(Escala.E(this, 12), _yResultado), Width = anchoAdentro };
-        _resultado = resultado;
+        _resultado = new Panel { BackColor = Color.White, Location = new Point(Escala.E(this, 12), _yResultado), Width = anchoAdentro };
         _hint = Etiqueta("Ingresa el conteo y calcula la diferencia.", 10, false, Fg, Color.White);
         _resMxn = Etiqueta("", 10, true, Fg, Color.White);
         _resUsd = Etiqueta("", 10, true, Fg, Color.White);

@@ -256,7 +256,7 @@ internal static class VentanaExistencia
                     Existencia = Unidades.CantidadANumero(existActual + cantAgregar, unidad),
                 };
                 // Only the success flag of the returned tuple is used.
-                bool guardado = InventarioBD.GuardarProducto(nuevo).Item1;
+                bool guardado = InventarioBD.GuardarProducto(nuevo).ok;
                 if (!guardado)
                 {
                     Aviso.Error(dlg, $"No se pudo actualizar el producto con Sku {sku}.", "Error");

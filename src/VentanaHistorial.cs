@@ -525,7 +525,7 @@ internal class VentanaHistorial : Form
             if (e.KeyCode != Keys.Enter) return;
             e.SuppressKeyPress = true;
             // Enter only acts while the button is enabled, mirroring the click path.
-            if (btnEliminar.Habilitado) ConfirmaEliminacion((object?)null, EventArgs.Empty);
+            if (btnEliminar.Habilitado) ConfirmaEliminacion(null, EventArgs.Empty);
         };
         dlg.Teclas[Keys.Escape] = dlg.Close;
         dlg.Shown += (_, _) => campo.Caja.Focus();

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using ZalraFen;
 
 namespace ZalraFen;
 
@@ -266,7 +265,7 @@ internal class VentanaInventario : Form, IConLetrero
         // FormClosed handler sets the field to null.
         VentanaPendientes? pendientes = _pendientes;
         if (pendientes != null && !pendientes.IsDisposed)
-            _pendientes!.CargarPendientes(skuSurtido);
+            pendientes.CargarPendientes(skuSurtido);
     }
 
     /// <summary>Productos con stock bajo, del más agotado al menos.</summary>

@@ -10,9 +10,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
-using WinFormsApp = System.Windows.Forms.Application;
-using WinFormsPanel = System.Windows.Forms.Panel;
-using WinFormsScrollBar = System.Windows.Forms.ScrollBar;
 
 namespace ZalraFen;
 
@@ -591,7 +588,7 @@ internal class VentanaPendientes : Form
         if (_tabla.IsCurrentCellInEditMode) _tabla.EndEdit();
         // A zero-quantity row is never printed, and a product missing from this map prints a stock
         // of 0.
-        var existencias = _inventario.ProductosConStockBajo().ToDictionary(par => InventarioBD.ClaveSku(par.Item1.Id), par => par.Item2);
+        var existencias = _inventario.ProductosConStockBajo().ToDictionary(par => InventarioBD.ClaveSku(par.Producto.Id), par => par.Cantidad);
         var lineas = new List<(string Nombre, string Existencia, string Pedir, double Costo, double Cantidad, string Unidad)>();
         foreach (DataGridViewRow row in _tabla.Rows)
         {
