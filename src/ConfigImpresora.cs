@@ -70,7 +70,7 @@ internal static class ConfigImpresora
                 DropDownStyle = ComboBoxStyle.DropDownList, Font = Escala.Letra(10f),
                 Width = ancho - ancho_etq,
             };
-            combo.Items.Add("(Sin impresora - no imprimir tickets)");
+            combo.Items.Add(Impresoras.SinImpresora);
             var impresoras = Impresoras.Listar();
             foreach (var p in impresoras) combo.Items.Add(p);
             var guardada = config.GetValueOrDefault("impresora") ?? "";
@@ -137,7 +137,7 @@ internal static class ConfigImpresora
                 }
                 var ok = BaseDatos.GuardarConfiguracion(new Dictionary<string, string>
                 {
-                    ["impresora"] = combo.SelectedItem as string ?? "(Sin impresora - no imprimir tickets)",
+                    ["impresora"] = combo.SelectedItem as string ?? Impresoras.SinImpresora,
                     ["papel"] = r58.Checked ? "58" : "80",
                     ["tipo_cambio"] = tipo.ToString("F2", CultureInfo.InvariantCulture),
                 });

@@ -29,7 +29,7 @@ internal static class DialogoPeso
         // leaves the kilos empty instead of dividing by zero.
         if (!double.IsFinite(precioKilo))
             precioKilo = 0;
-        stockDisponible = Unidades.CantidadANumero(stockDisponible, "KG");
+        stockDisponible = Unidades.CantidadANumero(stockDisponible, Unidades.Peso);
 
         double? resultado = null;
         using var dlg = new DialogoBase("Producto pesado", bg, bg);
@@ -39,7 +39,7 @@ internal static class DialogoPeso
         var titulo = Etiqueta(nombre.ToUpper(), 15f, FontStyle.Bold, texto,
             Escala.E(dlg, 380));
         var precio = Etiqueta(Dinero.Pesos(precioKilo) + " el kilo", 12f, FontStyle.Regular, texto, 0);
-        var disponible = Etiqueta("Hay " + Unidades.FormatearCantidad(stockDisponible, "KG") + " kg en existencia",
+        var disponible = Etiqueta("Hay " + Unidades.FormatearCantidad(stockDisponible, Unidades.Peso) + " kg en existencia",
             10f, FontStyle.Regular, tenue, 0);
         tarjeta.Controls.AddRange(new Control[] { titulo, precio, disponible });
 
@@ -159,7 +159,7 @@ internal static class DialogoPeso
             // shows as 0.417.
             PonerTexto(fKilos,
                 importe.HasValue && precioKilo > 0
-                    ? Unidades.CantidadANumero(importe.Value / precioKilo, "KG")
+                    ? Unidades.CantidadANumero(importe.Value / precioKilo, Unidades.Peso)
                         .ToString("F3", CultureInfo.InvariantCulture)
                     : "");
             Actualizar();
@@ -172,7 +172,7 @@ internal static class DialogoPeso
         {
             if (!PedidoValido())
                 return;
-            resultado = Unidades.CantidadANumero(LeerPositivo(fKilos), "KG");
+            resultado = Unidades.CantidadANumero(LeerPositivo(fKilos), Unidades.Peso);
             dlg.Close();
         }
 

@@ -101,6 +101,6 @@ internal static class ImprimirTicket
             ConfigImpresora.Mostrar(padre);
         else
             BaseDatos.GuardarConfiguracion(new Dictionary<string, string>
-            { ["impresora"] = "(Sin impresora - no imprimir tickets)" });
+            { ["impresora"] = Impresoras.SinImpresora });
     }
 }

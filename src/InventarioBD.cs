@@ -90,7 +90,7 @@ internal static class InventarioBD
             {
                 // Quantities are read with the "KG" unit so decimal amounts are kept; zero or
                 // negative amounts are skipped.
-                double cantidad = Unidades.CantidadANumero(r.IsDBNull(1) ? 0 : r.GetValue(1), "KG");
+                double cantidad = Unidades.CantidadANumero(r.IsDBNull(1) ? 0 : r.GetValue(1), Unidades.Peso);
                 if (cantidad > 0) pedidos[ClaveSku(r.IsDBNull(0) ? "" : r.GetValue(0)?.ToString())] = cantidad;
             }
         }
@@ -114,7 +114,7 @@ internal static class InventarioBD
                 string skuKey = ClaveSku(sku);
                 // Blank SKUs are skipped and never stored.
                 if (skuKey.Length == 0) continue;
-                double cantidad = Unidades.CantidadANumero(cantidadRaw, "KG");
+                double cantidad = Unidades.CantidadANumero(cantidadRaw, Unidades.Peso);
                 using var cmd = cn.CreateCommand();
                 cmd.Transaction = tx;
                 if (cantidad > 0)
@@ -177,7 +177,7 @@ internal static class InventarioBD
         // Only whole numbers from 1 to 999 are accepted; other text, decimals and out-of-range
         // values return false without saving.
         if (!int.TryParse(valor.Trim(), NumberStyles.AllowLeadingSign,
-            CultureInfo.InvariantCulture, out int umbral) || umbral < 1 || umbral > 999)
+            CultureInfo.InvariantCulture, out int umbral) || umbral < BaseDatos.UmbralStockMinimo || umbral > BaseDatos.UmbralStockMaximo)
             return false;
         return BaseDatos.GuardarConfiguracion(new Dictionary<string, string>
         {
@@ -188,13 +188,13 @@ internal static class InventarioBD
     public static bool SeVendenProductosPesados()
     {
         string modo = (BaseDatos.CargarConfiguracion().GetValueOrDefault("modo_venta") ?? "").Trim().ToUpperInvariant();
-        return modo == "ABARROTES";
+        return modo == BaseDatos.ModoAbarrotes;
     }
 
     /// <summary>Código para eliminar productos; "0000" si no hay.</summary>
     public static string CodigoEliminar()
     {
         string c = (BaseDatos.CargarConfiguracion().GetValueOrDefault("codigo_eliminar") ?? "").Trim();
-        return c.Length > 0 ? c : "0000";
+        return c.Length > 0 ? c : BaseDatos.CodigoEliminarDefault;
     }
 }

@@ -10,6 +10,6 @@ internal class ProductoCambio
     /// <summary>
     /// Defaults to "PZA" when no unit is given.
     /// </summary>
-    public string Unidad = "PZA";
+    public string Unidad = Unidades.Pieza;
     public double Cantidad;
 }

@@ -10,12 +10,12 @@ internal static class Ticket
     // negritas, centrado y corte. El texto se codifica con la tabla de
     // caracteres de la impresora, que es lo que permite imprimir
     // acentos y enyes sin signos de interrogacion.
-    private static readonly byte[] Izquierda = { 27, 97, 0 }; // ESC a 0
-    private static readonly byte[] NegritaOn = { 27, 69, 1 }; // ESC E
-    private static readonly byte[] NegritaOff = { 27, 69, 0 }; // ESC E
-    private static readonly byte[] GiganteOn = { 29, 33, 17 }; // GS !
-    private static readonly byte[] GiganteOff = { 29, 33, 0 }; // GS !
-    private static readonly byte[] Corte = { 29, 86, 66, 0 }; // GS V B
+    private static readonly byte[] Izquierda = { Esc, 97, 0 }; // ESC a 0
+    private static readonly byte[] NegritaOn = { Esc, 69, 1 }; // ESC E
+    private static readonly byte[] NegritaOff = { Esc, 69, 0 }; // ESC E
+    private static readonly byte[] GiganteOn = { Gs, 33, 17 }; // GS !
+    private static readonly byte[] GiganteOff = { Gs, 33, 0 }; // GS !
+    private static readonly byte[] Corte = { Gs, 86, 66, 0 }; // GS V B
     private const byte Esc = 27;
     private const byte Gs = 29;
     private const string CorteNombre = ".";
@@ -30,7 +30,7 @@ internal static class Ticket
     /// becomes "Refresco ." If espacio is zero or less, only the period is left.
     /// </summary>
     private static string Cortar(string nombre, int espacio) =>
-        nombre.Length <= espacio ? nombre.PadRight(espacio) : nombre[..Math.Max(0, espacio - 1)] + ".";
+        nombre.Length <= espacio ? nombre.PadRight(espacio) : nombre[..Math.Max(0, espacio - 1)] + CorteNombre;
 
     private static string LineaItem(string nombre, string desglose, string importe, int ancho)
     {

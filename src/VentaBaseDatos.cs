@@ -10,7 +10,7 @@ internal class ProductoVenta
     public string Descripcion = "";
     public double Precio;
     public double Stock;
-    public string Unidad = "PZA";  // PZA / KG / M
+    public string Unidad = Unidades.Pieza;  // PZA / KG / M
 }
 
 internal class RenglonCarrito
@@ -19,7 +19,7 @@ internal class RenglonCarrito
     public string Descripcion = "";
     public double Precio;
     public double Cantidad;
-    public string Unidad = "PZA";
+    public string Unidad = Unidades.Pieza;
 
     public RenglonCarrito Copia() => (RenglonCarrito)MemberwiseClone();
 }
@@ -106,7 +106,7 @@ internal static class VentaBD
                 // after the insert.
                 return ((long)id.ExecuteScalar()!, idVenta);
             }
-            catch (SqliteException e) when (e.SqliteErrorCode == 19)  // UNIQUE
+            catch (SqliteException e) when (e.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)  // UNIQUE
             {
                 // El `id_venta` ya existe: se intenta con otro en lugar de
                 // dejar morir toda la venta.

@@ -191,13 +191,13 @@ internal class VentanaConfiguracion : DialogoBase
             Width = Escala.E(this, 210),
             Cursor = Cursors.Hand,
         };
-        _impresora.Items.Add("(Sin impresora - no imprimir tickets)");
+        _impresora.Items.Add(Impresoras.SinImpresora);
         foreach (string imp in impresoras) _impresora.Items.Add(imp);
         string guardada = valores.GetValueOrDefault("impresora") ?? "";
         // A saved printer that is no longer installed falls back to the "no printer" entry.
         // SelectedItem only accepts items that are already in the list.
         _impresora.SelectedItem = guardada.Length > 0 && impresoras.Contains(guardada)
-            ? guardada : "(Sin impresora - no imprimir tickets)";
+            ? guardada : Impresoras.SinImpresora;
         // Centers the combo box in a 36 px row. The +1 puts the odd pixel below. For example, with
         // a preferred height of 25 the top margin is 5 and the bottom margin is 6 + 16.
         pila.Poner(_impresora, (Escala.E(this, 36) - _impresora.PreferredHeight) / 2,
@@ -484,7 +484,7 @@ internal class VentanaConfiguracion : DialogoBase
             ["razon_social"] = _razon.Caja.Text.Trim(),
             ["telefono"] = _telefono.Caja.Text.Trim(),
             ["direccion"] = _direccion.Caja.Text.Trim(),
-            ["impresora"] = _impresora.SelectedItem as string ?? "(Sin impresora - no imprimir tickets)",
+            ["impresora"] = _impresora.SelectedItem as string ?? Impresoras.SinImpresora,
             ["papel"] = _papel58.Checked ? "58" : "80",
         };
 
@@ -528,7 +528,7 @@ internal class VentanaConfiguracion : DialogoBase
         datos["codigo_eliminar"] = codigo;
         // Only the selected option is stored. The mode change does not alter products, as the
         // explanation in that section says.
-        datos["modo_venta"] = _abarrotes.Checked ? "ABARROTES" : "MOSTRADOR";
+        datos["modo_venta"] = _abarrotes.Checked ? BaseDatos.ModoAbarrotes : BaseDatos.ModoMostrador;
 
         if (BaseDatos.GuardarConfiguracion(datos))
         {
@@ -891,7 +891,7 @@ internal class VentanaConfiguracion : DialogoBase
             bool conFecha = c.Nombre.Length == "Datos_yyyy-MM-dd.db".Length
                 && DateTime.TryParseExact(c.Nombre.Substring(6, 10), "yyyy-MM-dd",
                     Inv, System.Globalization.DateTimeStyles.None, out _);
-            string nombre = c.Nombre == "Datos_actual.db" ? $"{c.Nombre}   (la más reciente)" :
+            string nombre = c.Nombre == Respaldo.NombreActual ? $"{c.Nombre}   (la más reciente)" :
                 conFecha ? $"{c.Nombre}   (copia del día)" : c.Nombre;
 
             string contenido;

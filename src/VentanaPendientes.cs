@@ -317,7 +317,7 @@ internal class VentanaPendientes : Form
     }
 
     // Cantidad a pedir en unidades de venta: entero (piezas) o decimal (kg/ml).
-    private string UnidadDe(string sku) => _unidades.GetValueOrDefault(sku, "PZA");
+    private string UnidadDe(string sku) => _unidades.GetValueOrDefault(sku, Unidades.Pieza);
     /// <summary>
     /// A zero quantity is shown as a plain "0" whatever the unit.
     /// </summary>

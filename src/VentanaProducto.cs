@@ -155,7 +155,7 @@ internal static class VentanaProducto
 
                 // Unidad de venta elegida. "PZA" por defecto; sólo se distingue cuando el selector está
                 // activo y el operador eligió "Pesado (kilos)".
-                string unidad = rbPeso.Checked ? "KG" : "PZA";
+                string unidad = rbPeso.Checked ? Unidades.Peso : Unidades.Pieza;
 
                 string? error = null;
                 double precio = 0; double existencia = 0;
